@@ -1,0 +1,294 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using DorvaTix;
+using DataIO.Viper.DriverInterface.Driver;
+using ViperExceptions = AlgoFoundation.ViperExceptions;
+using ErrorCodes = AlgoFoundation.ErrorCodes;
+using DorvaTix.StdOperations;
+using AlgoFoundation;
+using AlgoApi;
+using AlgoApi.AlgoCheckFailures;
+using DorvaTix.StdOperations.SpiApiOperations;
+using DataIO.LumenX.Utilities;
+using Newtonsoft.Json;
+
+namespace AlgoGianGt25
+{
+    public partial class AlgoGt25 : BaseAlgo, IDriverOperationQueue
+    {
+        // Status Register Default Value. By default, all bits will set to fixed 0.
+        protected byte[] Gt25StatusRegisterDefault = new byte[1];
+
+        // Gt25 Status Register Mask
+        protected byte[] Gt25StatusRegisterMask = new byte[1] { 0xFC };
+
+        /// <summary>
+        /// Sets the chip identity, timing and pin settings that Init copies into Parameters, so
+        /// every value here must be assigned before Init runs.
+        /// </summary>
+        public AlgoGt25()
+            : base()
+        {
+            Name = "Giantec Gt25 support";
+            DriverFeature = "Standard Support";
+            Keywords = "Serial Flash Memory";
+            ReleaseStatus = DriverReleaseStatus.Production;
+
+            AlgoTypeVersion = 1;
+            Version         = 0;
+            AlgoFlavor      = 0;
+
+            DeviceId        = 0x1016D;
+            MemorySize      = "512-Kbit";
+            Manufacturer    = ManufacturerList.Giantec;
+            DeviceMenuName  = "GT25D05E-UGLI";
+            PartNamesString = "GT25D05E-UGLI,GT25D05E-UGLIH,GT25D05E-UGLA0,GT25D05E-UGLA1,GT25D05E-UGLA2";
+                
+            DevicePackage   = "SO8";
+            AdapterListString = "130102,330102";
+
+            // Three ID bytes; CollectDeviceInfo indexes 0 to 2, so a shorter array would throw
+            // there.
+            ChipId          = new byte[] { 0xC4, 0x60, 0x10 };
+
+            // 0x100 pages of 0x100 bytes gives 65536 bytes, which is 512 Kbit and matches
+            // MemorySize.
+            NumUserPages    = 0x100;
+
+            // Must follow the four values it is derived from; changing DeviceId, Version,
+            // AlgoTypeVersion or AlgoFlavor without recomputing yields a different DriverId.
+            DriverId = CalculateDriverId(DeviceId, Version, AlgoTypeVersion, AlgoFlavor);
+
+            // add few properties
+            ClockSpeed      = ClockFrequency.Speed50MHz;
+            IoVoltage       = (VoltageLevel)NiVoltage.Voltage3300mv;
+            InitTimeoutMs   = 3000;
+            BusyTimeoutMs   = 500;
+            PageSize        = 0x100;
+
+            FootNotes = "Register definition: ";
+            FootNotes += "\r\nStatus Register 1: S7 - S0\r\n" +
+                         "  Bit        Name                               Settings:    \r\n" +
+                         "   7         Status Register Protect            0: Disabled (Default), 1: Enabled\r\n" +
+                         "  6-5        Output Driver Strength[1:0]        00: 100%, 01: 50%, 10: 25%, 11: 10%\r\n" +
+                         "  4-2        Block Protection Bits[2:0]         See Protected Area table";
+
+            // Each entry is passed through as it stands; the EX12 entry carries a &SKIP suffix
+            // that the filter consumer interprets.
+            PinResourceFilter = new string[] { "EX1", "EX9", "EX10", "EX11", "EX12&SKIP", "EX18" };
+
+            AlgoVersioning = new AlgoFoundation.AlgoVersioning("spi_V04");
+        }
+
+        /// <summary>
+        /// Not sure this is the best way, but it should provide a friendly way to set properties and not fuss with ParameterCollection and keys and types, etc..
+        /// </summary>
+        public AlgoGt25AlgorithmSettings Parameters { set; get; }
+
+        /// <summary>
+        /// Builds the operations from the constructor values; ConstructOperationQueue relies on the
+        /// order in which operations are added here.
+        /// </summary>
+        public override void Init()
+        {
+            AdapterIds = CreateAdapterListFromAdapterString(AdapterListString);
+            PartNames = CreatePartNamesListFromPartNamesString(PartNamesString);
+
+            // The cast yields null if FpgaApi is not the V04 type, and every operation built below
+            // would then receive a null API.
+            FpgaApiV04 = FpgaApi as AlgoFpgaApiv04;
+
+            // 1x up to 50Mhz / SPI normal mode
+            SQspiCommandParameters cmdParmsRead = new SQspiCommandParameters(
+                "Read", 0x03, 1, 1, 1, 3, 0, 0);
+
+            // SPI Mode: (Cmd, Addr, Data) = (1, 1, 1)
+            SQspiCommandParameters cmdParmsWrite = new SQspiCommandParameters(
+                "Page Programming", 0x02, 1, 1, 1, 3, 0, 0, 0x05, 0x06, 0XFC, 0x00, 0xFF);
+
+            // Get custom parameters required by Algorithm
+            Parameters = new AlgoGt25AlgorithmSettings(this)
+            {
+                // These are required for Operations originating in Algo base:
+                DutId = this.DutId,                         // from AlgoBase
+                PageSize = this.PageSize,                   // from AlgoBase
+                NumUserPages = this.NumUserPages,           // from AlgoBase
+                ClockSpeed = this.ClockSpeed,               // from AlgoBase
+                DataWidth = this.DataWidth,                 // from AlgoBase
+                DataMode = this.DataMode,                   // from AlgoBase
+                IoVoltage = this.IoVoltage,                 // from AlgoBase
+                InitTimeoutMs = this.InitTimeoutMs,         // from AlgoBase
+                BusyTimeoutMs = this.BusyTimeoutMs,         // from AlgoBase
+                EraseTimeoutMs = this.EraseTimeoutMs,       // from AlgoBase
+                ChipId = this.ChipId,                       // from AlgoBase
+                BlankState = this.BlankState,               // from AlgoBase
+                StatusRegisterMask = 0xFC,                  // custom
+            };
+
+            // 4194304 is 4 MiB, far above this device's 65536 bytes, so the flash region is never
+            // split into sub-ranges.
+            IDictionary<string, string> cusParms = new Dictionary<string, string>() { { "MaxSubRangeSize", "4194304" } };
+            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, cusParms, FpgaApiV04, Parameters, cmdParmsRead, cmdParmsWrite);
+            MemoryRegions.Add(FlashCrc32);
+            PowerUp = new PowerUpOperation(FpgaApiV04, Parameters);                 // From base
+            PowerDown = new PowerDownOperation(FpgaApiV04, Parameters);             // From base
+
+            // Index 0 of PreRegionOperations; ConstructOperationQueue enqueues index 0
+            // unconditionally, so this must stay first.
+            PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, Parameters));  // From base
+            // Index 1, enqueued only for plain Program jobs; the 0 passed here is the value
+            // written to the register.
+            PreRegionOperations.Add(new ClearStatusRegister(FpgaApiV04, Parameters, 0));
+            PostRegionOperations.Add(new StatusRegister(FpgaApiV04, Parameters, 0));     // From base
+
+            // EraseOperation is the ChipErase type from the base library, not the AlgoGt25Erase
+            // class defined with this driver.
+            EraseOperation = new ChipErase(FpgaApiV04, Parameters);                   // From base
+        }
+
+        /// <summary>
+        /// CollectDeviceInfo returns a string containing the controller information.
+        /// It is not necessary to override this function. This is a virtual short-cut
+        /// for devices that need to implement an alternate output string.
+        /// </summary>
+        /// <returns> A string contianing the algorithm information. </returns>
+        public override string CollectDeviceInfo()
+        {
+            // DutId is shown under the JEDECId key, ChipId[0] under Ecc and ChipId[1..2] under
+            // Pages, with both bytes joined by a space.
+            string sDutId = String.Format("{0:X2}", DutId);
+            string sChipId0 = String.Format("{0:X2}", Parameters.ChipId[0]);
+            string sChipId1 = String.Format("{0:X2} {1:X2}", Parameters.ChipId[1], Parameters.ChipId[2]);
+            string ProgrammedBytes = String.Format("{0:X8}", Parameters.ProgrammedBytes);
+
+            // Formatted hex strings never end in a space, so TrimEnd only has an effect on
+            // Failures.
+            var result = new { JEDECId = sDutId.TrimEnd(' '), Ecc = sChipId0.TrimEnd(' '), Pages = sChipId1.TrimEnd(' '), ProgFailCount = ProgrammedBytes.TrimEnd(' '), Failures = Parameters.Failures.TrimEnd(' ') };
+            var details = new { Key = 1, Value = result, MemoryType = new { } };
+
+            string jsonString = JsonConvert.SerializeObject(details);
+            Logger.Info(jsonString);
+
+            // Reading device info also resets the counters, so a second call reports 0 and "None"
+            // until new results arrive.
+            Parameters.ProgrammedBytes = 0;
+            Parameters.Failures = "None";
+            return jsonString;
+        }
+
+        /// <summary>
+        /// Custom Queue to be used for controllers that require devices in a serial chain to operate, or 
+        /// that requires variations in the queue for different instruments.  For example, SkipRegions.
+        /// </summary>
+        /// <param name="type">The requested driver queue type - "Program" or "Test"</param>
+        /// <param name="enabledRegions">Array of DriverSettings indices to include in the sequence, empty for skip</param>
+        /// <returns>
+        ///     A queue of DriverOperations
+        /// </returns>
+        public virtual Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type, int[] enabledRegions)
+        {
+            // Builds the run sequence; a type other than Initialize or Test gets only the enabled
+            // post-region operations.
+            Queue<DriverOperation> queue = new Queue<DriverOperation>();
+
+            int jobOperation = Convert.ToInt32(JobProcessEnum);
+            if (type == ExecutionFlowType.Initialize)
+            {
+                // JobProcessEnum 0 maps to Program; any other value maps to ProgramVerify, which
+                // skips the register clear below.
+                Parameters.JobOperation = (jobOperation == 0) ? JobOperation.Program : JobOperation.ProgramVerify;
+
+                // PowerUpDevice
+                queue.Enqueue(new DriverOperation(DriverOperationType.PerformOperation, PreRegionOperations[0], null));
+
+                // ResetDevice (Hardware Reset, if necessary)
+                if (Parameters.JobOperation == JobOperation.Program)
+                {
+                    queue.Enqueue(new DriverOperation(DriverOperationType.PerformOperation, PreRegionOperations[1], null));
+                }
+
+                // InitializeDataFlash
+                int jobBceProcessEnum = Convert.ToInt32(JobBceProcessEnum);
+                // JobBceProcessEnum 4 runs init, erase and finish; 3 runs erase and finish; 1 runs
+                // erase only; 2 runs finish only; any other value runs none of the three.
+                if (jobBceProcessEnum == 4)
+                    queue.Enqueue(new DriverOperation(DriverOperationType.InitializeDataFlash, null, enabledRegions));
+
+                // EraseDevice - Erase Flash
+                if (jobBceProcessEnum == 4 || jobBceProcessEnum == 3 || jobBceProcessEnum == 1)
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation, null));
+
+                // FinishDataFlash
+                if (jobBceProcessEnum == 4 || jobBceProcessEnum == 3 || jobBceProcessEnum == 2)
+                    queue.Enqueue(new DriverOperation(DriverOperationType.FinishDataFlash, null, enabledRegions));
+
+                // ProgramDevice - Program selected regions in Flash
+                if (enabledRegions != null && enabledRegions.Length > 0)
+                {
+                    // Only 0 and 1 enqueue work; any other job value leaves no program or verify
+                    // step even when regions are enabled.
+                    switch (jobOperation)
+                    {
+                        case 0: // Program Device
+                            queue.Enqueue(new DriverOperation(DriverOperationType.ProgramVerify, null, enabledRegions));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.BulkVerify, null, enabledRegions));
+                            break;
+                        case 1: // Verify Device (Silicon: Target File), Fast Verify BulkVerify.
+                            queue.Enqueue(new DriverOperation(DriverOperationType.BulkVerify, null, enabledRegions));
+                            break;
+                    }
+                }
+
+            }
+            else if (type == ExecutionFlowType.Test)
+            {
+                Parameters.JobOperation = JobOperation.None;
+
+                // A Test flow needs at least one region, so null or empty input throws instead of
+                // returning an empty queue.
+                if (enabledRegions != null && enabledRegions.Length > 0)
+                {
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Test, null, enabledRegions));
+                }
+                else
+                {
+                    throw new ViperExceptions.ViperException(ErrorCodes.NoRegionsConfigured, "ConstructOperationQueue has been called without a region enabled.");
+                }
+            }
+
+            // Post Processing
+            foreach (IRun op in PostRegionOperations)
+            {
+                // In Initialize, disabled post-ops are dropped, which is how regions get skipped;
+                // Test ignores that flag.
+                if (op.Enabled || type == ExecutionFlowType.Test) // post-ops always run in Test, ignoring skip functionality
+                {
+                    queue.Enqueue(new DriverOperation(DriverOperationType.PerformOperation, op, null));
+                }
+            }
+
+            return queue;
+        }
+
+        /// <summary>
+        /// Verifies the driver
+        /// </summary>
+        /// <param name="errors">
+        ///     The collection of errors from the validation.
+        /// </param>
+        /// <returns>
+        ///     <b>true</b>: Driver executed successfully. <br />
+        ///     <b>false</b>: Driver did not execute successfully.
+        /// </returns>
+        public override bool Validate(ref Collection<DriverValidationError> errors)
+        {
+            //Validate the IOperations to assure none are null
+            bool hasError = ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
+
+            // Passes through what ValidateOperations returns; note the variable is named hasError
+            // while the summary describes success.
+            return hasError;
+        }
+    }
+}

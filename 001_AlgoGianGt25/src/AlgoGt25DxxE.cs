@@ -1,0 +1,265 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using ViperExceptions;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
+using AlgoApi;
+using AlgoFoundation;
+using DorvaTix;
+using DorvaTix.StdOperations;
+using ErrorCodes = AlgoFoundation.ErrorCodes;
+using AlgoApi.SettingsAndResults;
+using Newtonsoft.Json;
+
+namespace AlgoGianGt25
+{
+    namespace AlgoGt25DxxE
+    {
+        public class AlgoGt25DxxE : AlgoGt25
+        {
+            public AlgoGt25DxxE()
+            {
+                Name = "Giantec Gt25DxxE support";
+                DriverFeature = "Standard Support";
+                Keywords = "Serial Flash Memory";
+                ReleaseStatus = DataIO.Viper.DriverInterface.Driver.DriverReleaseStatus.ProductionReady;
+                AlgoTypeVersion = 1;                // current algo version.  The version of the algo itself. Not changed unless the Algo code is changed.
+                Version = 0;                        // Unique number for NRE driver version
+                AlgoFlavor = 0;                    
+                // The driver is matched to the target device by this value.
+                DeviceId = 0x1016F;                 // Device Id in flash - driver matches this against target device
+                MemorySize = "2-Mbit";
+                Manufacturer = ManufacturerList.Giantec;
+                DeviceMenuName = "GT25D20E-UGLI";
+                PartNamesString = "GT25D20E-UGLI,GT25D20E-UGLIH,GT25D20E-UGLA0,GT25D20E-UGLA1,GT25D20E-UGLA2";
+                DevicePackage = "SO8";
+                AdapterListString = "130102,330102";
+                ChipId = new byte[] { 0xc4, 0x60, 0x12 };
+                // With 1024 pages of 256 bytes the flash holds 262144 bytes, which is 2 Mbit.
+                NumUserPages = 1024;
+
+                // The driver ID depends on DeviceId, Version, AlgoTypeVersion and AlgoFlavor.
+                // Changing any of them gives a different ID.
+                DriverId = CalculateDriverId(DeviceId, Version, AlgoTypeVersion, AlgoFlavor);
+                ClockSpeed = ClockFrequency.MHz_30;
+                IoVoltage = VoltageLevel.V3_3;
+                InitTimeoutMs = 3000;
+                BusyTimeoutMs = 500;
+
+                PageSize = 256;
+
+                // A one-byte default of zero is written back as the status register value.
+                Gt25StatusRegisterDefault = new byte[1];
+                // Mask 0xFC covers bits 7-2 (protect, driver strength, block protection), which
+                // the footnote lists. Bits 1-0 are excluded.
+                Gt25StatusRegisterMask = new byte[] { 0xFC };
+
+                FootNotes = "Register definition: ";
+                FootNotes += "\r\n" + "Status Register 1: S7 - S0\r\n" +
+                  "  Bit        Name                               Settings:    \r\n" +
+                  "   7         Status Register Protect            0: Disabled (Default), 1: Enabled\r\n" +
+                  "  6-5        Output Driver Strength[1:0]        00: 100%, 01: 50%, 10: 25%, 11: 10%\r\n" +
+                  "  4-2        Block Protection Bits[2:0]         See Protected Area table";
+
+                PinResourceFilter = new string[] { "EX1", "EX9", "EX10", "EX11", "EX12&SKIP", "EX18" };
+                AlgoVersioning = new AlgoFoundation.AlgoVersioning("spi_V04");
+            }
+
+            public override void Init()
+            {
+                AdapterIds = CreateAdapterListFromAdapterString(AdapterListString);
+                PartNames = CreatePartNamesListFromPartNamesString(PartNamesString);
+                // This cast yields null if the FPGA API is not the v04 type, and every operation
+                // below would then get null.
+                FpgaApiV04 = FpgaApi as AlgoFpgaApiv04;
+
+                // This is opcode 0x3B, used by the CRC region to read back the flash.
+                SQspiCommandParameters sDualOutputFastRead = new SQspiCommandParameters("Dual Output Fast Read", 0x3B, 0x01, 0x01, 0x02, 0x03, 0x00, 0x08);
+                // This is opcode 0x02, used for programming. The trailing bytes 0x05, 0x06 and
+                // 0xFC match the read-status and write-enable opcodes and the status mask.
+                SQspiCommandParameters sPageProgram = new SQspiCommandParameters("Page Programming", 0x02, 0x01, 0x01, 0x01, 0x03, 0x00, 0x00, 0x05, 0x06, 0xFC, 0x00, 0xFF);
+
+                Parameters = new AlgoGt25AlgorithmSettings(this)
+                {
+                    DutId = DutId,
+                    PageSize = PageSize,
+                    NumUserPages = NumUserPages,
+                    ClockSpeed = ClockSpeed,
+                    DataWidth = DataWidth,
+                    DataMode = DataMode,
+                    IoVoltage = IoVoltage,
+                    InitTimeoutMs = InitTimeoutMs,
+                    BusyTimeoutMs = BusyTimeoutMs,
+                    EraseTimeoutMs = EraseTimeoutMs,
+                    ChipId = ChipId,
+                    BlankState = BlankState,
+
+                    StatusRegisterCount = 1,
+                    Gt25StatusRegisterDefault = Gt25StatusRegisterDefault,
+                    Gt25StatusRegisterMask = Gt25StatusRegisterMask,
+                };
+
+                IDictionary<string, string> dictionaryForFlashCrcOperation = new Dictionary<string, string>
+                {
+                        {"MaxSubRangeSize", "4194304"}
+                };
+
+                FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, dictionaryForFlashCrcOperation, FpgaApiV04, Parameters,
+                    sDualOutputFastRead, sPageProgram);
+                MemoryRegions.Add(FlashCrc32);
+
+                PowerUp = new PowerUpOperation(FpgaApiV04, Parameters);
+                PowerDown = new PowerDownOperation(FpgaApiV04, Parameters);
+
+                PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, Parameters));
+                PreRegionOperations.Add(new AlgoGt25UniqueID(FpgaApiV04, Parameters));
+                PreRegionOperations.Add(new AlgoGt25ReadStatusRegister(FpgaApiV04, Parameters));
+                // The arguments 1 and 0x60 are passed as shown. 0x60 is the standard chip-erase
+                // opcode on serial flash.
+                PreRegionOperations.Add(new AlgoGt25ClearStatusRegister(FpgaApiV04, Parameters, 1, 0x60, 0, 0));
+
+                PostRegionOperations.Add(new AlgoGt25StatusRegister(FpgaApiV04, Parameters, 0));
+
+                EraseOperation = new AlgoGt25Erase(FpgaApiV04, Parameters);
+            }
+
+            public override string CollectDeviceInfo()
+            {
+                string Gt25DebugString01 = string.Format("{0:X2}", DutId);
+                string Gt25DebugString02 = string.Format("{0:X2}", Parameters.ChipId[0]);
+                string Gt25DebugString03 = string.Format("{0:X2} {1:X2}", Parameters.ChipId[1], Parameters.ChipId[2]);
+                string Gt25DebugString04 = FpgaApi.CreateStringFromBuffer("", Parameters.UniqueId);
+                // Only the first byte of each status snapshot is logged, which matches
+                // StatusRegisterCount = 1.
+                string Gt25DebugString05 = FpgaApi.CreateStringFromBuffer("", new byte[1] { Parameters.StatusRegisterBeforeProgramming[0] });
+                string Gt25DebugString06 = FpgaApi.CreateStringFromBuffer("", new byte[1] { Parameters.StatusRegisterAfterProgramming[0] });
+                string Gt25DebugString07 = string.Format("{0:X8}", Parameters.ProgrammedBytes);
+
+                var dataset = new
+                {
+                    data = new
+                    {
+                        dutId = Gt25DebugString01.TrimEnd(' '),
+                        oneByteId = Gt25DebugString02.TrimEnd(' '),
+                        twoByteId = Gt25DebugString03.TrimEnd(' '),
+                        uniqueId = Gt25DebugString04.Substring(0, 24).TrimEnd(' '),
+                        startStatus1 = Gt25DebugString05.TrimEnd(' '),
+                        finishStatus1 = Gt25DebugString06.TrimEnd(' '),
+                        programmedBytes = Gt25DebugString07.TrimEnd(' '),
+                        Failures = Parameters.Failures.TrimEnd(' '),
+                    },
+                    algo = new { },
+                };
+
+                string debugString = JsonConvert.SerializeObject(dataset);
+                DorvaTix.BaseAlgo.Logger.Info("{0}", debugString);
+
+                // Per-device fields are reset after each log entry, so the next device does not
+                // report stale unique ID, status or byte counts.
+                Array.Clear(Parameters.UniqueId, 0, Parameters.UniqueId.Length);
+                Array.Clear(Parameters.StatusRegisterBeforeProgramming, 0, Parameters.StatusRegisterBeforeProgramming.Length);
+                Array.Clear(Parameters.StatusRegisterAfterProgramming, 0, Parameters.StatusRegisterAfterProgramming.Length);
+                Parameters.ProgrammedBytes = 0;
+                Parameters.Failures = "None";
+
+                return debugString;
+            }
+
+            public override Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type, int[] enabledRegions)
+            {
+                Queue<DriverOperation> operations = new Queue<DriverOperation>();
+
+                int debugSettingEnumValues = Convert.ToInt32(JobProcessEnum);
+
+                // Jobs of any other flow type queue only the post-region operations that are
+                // enabled.
+                if (type == ExecutionFlowType.IsProcessingJob) {
+
+                    // A JobProcessEnum of 0 selects erase and program. Any other value selects
+                    // blank check, erase and program.
+                    Parameters.JobOperation = (debugSettingEnumValues == 0 ? JobOperation.EraseAndProgram : JobOperation.BlankCheckEraseAndProgram);
+
+                    // PreRegionOperations are picked by index, so the order they are added in Init
+                    // must stay as ID check, unique ID, read status, clear status. Reordering
+                    // those Add calls changes which step runs here.
+                    operations.Enqueue(new DriverOperation(DriverOperationType.OperationFromList, PreRegionOperations[0], null));
+                    operations.Enqueue(new DriverOperation(DriverOperationType.OperationFromList, PreRegionOperations[1], null));
+                    operations.Enqueue(new DriverOperation(DriverOperationType.OperationFromList, PreRegionOperations[2], null));
+                    // The status register is cleared only in the erase-and-program flow. The
+                    // blank-check flow leaves it as read.
+                    if (Parameters.JobOperation == JobOperation.EraseAndProgram)
+                    {
+                        operations.Enqueue(new DriverOperation(DriverOperationType.OperationFromList, PreRegionOperations[3], null));
+                    }
+
+                    int debugStressSettingEnumValues = Convert.ToInt32(JobBceProcessEnum);
+                    // Values 4, 3 and 2 copy the source image into the flash image before
+                    // programming, and 4 clears the image first. Values 4, 3 and 1 erase the chip.
+                    // A value outside these adds none of these steps.
+                    if (debugStressSettingEnumValues == 4)
+                    {
+                        operations.Enqueue(new DriverOperation(DriverOperationType.ClearFlashImage, null, enabledRegions));
+                    }
+                    if (debugStressSettingEnumValues == 4 || debugStressSettingEnumValues == 3 || debugStressSettingEnumValues == 1)
+                    {
+                        operations.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation, null));
+                    }
+                    if (debugStressSettingEnumValues == 4 || debugStressSettingEnumValues == 3 || debugStressSettingEnumValues == 2)
+                    {
+                        operations.Enqueue(new DriverOperation(DriverOperationType.PopulateFlashImage, null, enabledRegions));
+                    }
+                    
+                    // With no enabled region, this job still runs the ID, status and erase steps
+                    // but skips programming and verification.
+                    if (enabledRegions != null && enabledRegions.Length != 0) {
+                        // Case 1 only verifies, so the data must already be in place. No case
+                        // matches other values, so nothing is programmed or verified for them.
+                        switch (debugSettingEnumValues) {
+                            case 0: //Erase and Program
+                                //Program and CRC
+                                operations.Enqueue(new DriverOperation(DriverOperationType.ProgramEnabledRegions, null, enabledRegions));
+                                operations.Enqueue(new DriverOperation(DriverOperationType.VerifyEnabledRegions, null, enabledRegions));
+                                break;
+                            case 1: // Blank Check Erase and Program
+                                operations.Enqueue(new DriverOperation(DriverOperationType.VerifyEnabledRegions, null, enabledRegions));
+                                break;
+                        }
+                    }
+                }
+                else if (type == ExecutionFlowType.IsProcessingJob2) {
+                    Parameters.JobOperation = JobOperation.Crc32;
+                    // The CRC flow reads only the chip ID and unique ID. The status register is
+                    // not read, so the status fields logged for this job keep the values left by
+                    // the last reset.
+                    operations.Enqueue(new DriverOperation(DriverOperationType.OperationFromList, PreRegionOperations[0], null));
+                    operations.Enqueue(new DriverOperation(DriverOperationType.OperationFromList, PreRegionOperations[1], null));
+                    if (enabledRegions != null && enabledRegions.Length != 0) {
+                        operations.Enqueue(new DriverOperation(DriverOperationType.CalcFlashCrc, null, enabledRegions)); //Flash CRC
+                    } else {
+                        // A CRC job with no enabled region cannot produce a checksum, so it is
+                        // rejected before anything is queued.
+                        throw new ViperException(ErrorCodes.ProgrammingError, "ConstructOperationQueue has been called without a region enabled.");
+                    }
+                }
+
+                foreach (IRun op in PostRegionOperations) {
+                    // Post-region operations always run in the CRC flow, even when disabled. In
+                    // the processing flow they run only when enabled.
+                    if (op.Enabled || (type == ExecutionFlowType.IsProcessingJob2)) {
+                        operations.Enqueue(new DriverOperation(DriverOperationType.OperationFromList, op, null));
+                    }
+                }
+
+                return operations;
+            }
+
+            public override bool Validate(ref Collection<DriverValidationError> errors)
+            {
+                bool allOperationsCanRun = ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
+
+                return allOperationsCanRun;
+            }
+        }
+    }
+}

@@ -1,0 +1,138 @@
+using AlgoApi;
+using AlgoFoundation;
+using AlgoFoundation.Utility;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.ConfigBase;
+using DataIO.Viper.DriverInterface.Driver;
+using System;
+using System.Collections.Generic;
+
+namespace DorvaTix.StdOperations
+{
+    /// <summary>
+    /// Powers the part at the nominal level of its configured I/O voltage (1.8, 2.5 or 3.3 V) on
+    /// both Vcc and Vio.
+    /// </summary>
+    [Serializable()]
+    public class SetSupplyNominal : IRun, IOperation
+    {
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+
+        public float VccVoltage { get; set; }
+        public float VioVoltage { get; set; }
+
+        public bool Optional
+        {
+            get { return false; }
+        }
+
+        private bool _enabled = true;
+
+        /// <summary>
+        /// Once this flag is set to 'False', running the operation will exit without any processing or device comms
+        /// </summary>
+        public bool Enabled
+        {
+            get { return _enabled; }
+            set { _enabled = value; }
+        }
+
+        public string Name
+        {
+            get { return "Power Up - Nominal"; }
+        }
+
+        public bool ModifiesDevice
+        {
+            get { return false; }
+        }
+
+        /// <summary>
+        /// If the Operation accesses Hardware, ensure that the it is not affected by concurrency. the Hardware interfaces will automatically corrupt data if 'RunSerial' is false
+        /// </summary>
+        public bool RunSerial
+        {
+            get { return true; }
+        }
+
+        private IAlgoApi _api;
+        private StdSpiAlgorithmSettings _parms;
+
+        public SetSupplyNominal(IAlgoApi api, StdSpiAlgorithmSettings parameters)
+        {
+            _api = api;
+            _parms = parameters;
+
+            // An I/O voltage level with no matching case leaves both voltages at 0.
+            switch (_parms.IoVoltage)
+            {
+                case VoltageLevel.V1_8:
+                    VccVoltage = (float)1.8;
+                    VioVoltage = (float)1.8;
+                    break;
+                case VoltageLevel.V2_5:
+                    VccVoltage = (float)2.5;
+                    VioVoltage = (float)2.5;
+                    break;
+                case VoltageLevel.V3_3:
+                    VccVoltage = (float)3.3;
+                    VioVoltage = (float)3.3;
+                    break;
+            }
+
+        }
+
+
+        public void Run()
+        {
+            // Vcc is raised before Vio, matching the high and low verify operations.
+            _api.VccPowerUp(VccVoltage);
+            _api.VioPowerUp(VioVoltage);
+
+            Logger.Info(" ---> Set Nominal VCC = {0}V <--- ", VccVoltage.ToString("F"));
+
+            // Waits 5 ms for the supplies to settle before the next operation talks to the device.
+            System.Threading.Thread.Sleep(5);
+        }
+
+        /// <summary>
+        /// Validate that the Operation can successfully execute in its current state.
+        /// </summary>
+        /// <param name="errors">List of errors populated if unsuccessful</param>
+        /// <returns>boolean: True if successful, False if not.</returns>
+        public bool Validate(System.Collections.ObjectModel.Collection<DriverValidationError> errors)
+        {
+            return false;
+
+        }
+
+        /// <summary>
+        /// Test to determine if Operation is succeptible to an issue that requires restarting the test
+        /// </summary>
+        /// <param name="errors">List of errors populated if unsuccessful</param>
+        /// <returns>boolean: True if successful, False if not.</returns>
+        public virtual bool Test(System.Collections.ObjectModel.Collection<DriverValidationError> errors)
+        {
+            return false;
+        }
+
+
+        public byte[] GetData(byte[] dat)
+        {
+            return null;
+        }
+        public byte[] PutData(byte[] dat)
+        {
+            return null;
+        }
+        public string Get(string msg)
+        {
+            return null;
+        }
+        public string Put(string cmd)
+        {
+            return null;
+        }
+
+    }
+}
