@@ -1,5 +1,10 @@
 namespace AlgoApi
 {
+    public enum spiApiResponseStatus
+    {
+        Success,
+    }
+
     public class SdResponse
     {
         public spiApiResponseStatus Status { get; set; }

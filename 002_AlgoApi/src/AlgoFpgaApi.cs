@@ -493,7 +493,7 @@ namespace AlgoApi
           // example, word 0x10 with a base of 0x1000 reports bytes 0x1040 to 0x1043.
           long address = (_BitCntOfFour * addressValue) + _currentDevAddress;
           ret.ResponseString = string.Format("ERROR at Byte address range: 0x{0:X} to 0x{1:X}, Expected: 0x{2:X8}, Actual: 0x{3:X8} ",
-            (address + 3), (address), expValue, actValue);
+            (address), (address + 3), expValue, actValue);
         }
         else if ((statusValue & 0x00000010) == 0x00000010)
         {
@@ -646,7 +646,7 @@ namespace AlgoApi
       newValue = 0x01000000 | command.AddressByteCount;
       newValue |= 0x00000f00 & (command.AddrBusWidth << 8);
       _addrAndMode_WidthAndCntReg.Write(newValue);
-      ChipSelectPin(true, ((_chipSelect == 8) ? 2 : 1));
+      ChipSelectPin(false, ((_chipSelect == 8) ? 2 : 1));
       _control_reg.WriteBitMask(ManualWriteMode | _chipSelect, 0, _BitCntOfSix); //ManualCmd
       _cmd_reg.Write(command.Instruction);
       WaitForSmNotBusyStatus(timeout, out statusValue);

@@ -334,7 +334,7 @@ namespace AlgoApi
         /// Pushes data through the write FIFO and sends it as a software-controlled SPI transfer,
         /// then waits up to 20000 for the status check.
         /// </summary>
-        public spiApiResponse WriteCmdFifoData(SQspiCommandParameters command, uint address, byte[] data, bool doWren, bool doCheck)
+        public spiApiResponse WriteCmdFifoData(SQspiCommandParameters command, uint address, byte[] data, bool doWren = false, bool doCheck = false)
         {
             ResetCommandInterface();
             // Place data into FIFO
@@ -442,7 +442,7 @@ namespace AlgoApi
             _cmd_reg.Write(command.Instruction);
 
             // Wait until status check is done
-            EndVerifyData(8000);
+            response = EndVerifyData(8000);
             if (response.Fail)
             {
                 System.Console.WriteLine("   DUT{0} - Failed FIFO READ - {1}", (object)this._dut, (object)response.ResponseString);
@@ -450,26 +450,25 @@ namespace AlgoApi
             else
             {
                 // Get data from FIFO
-                uint tmp = _readFifo.Read();
-                // Unpacks four bytes per word, lowest byte first; only the first pageSize bytes
-                // are filled, even when more than one page was requested.
-                for (uint ii = 0; ii < pageSize;)
+                uint tmp;
+                // Unpacks four bytes per word, lowest byte first, over every page requested.
+                for (uint ii = 0; ii < data.Length;)
                 {
                     tmp = _readFifo.Read();
                     // In the last partial word the valid bytes sit high in the word and are
                     // shifted down. Example: with 1 byte left, 0xAB000000 becomes 0xAB.
-                    if ((pageSize - ii) == 1)
+                    if ((data.Length - ii) == 1)
                         tmp = tmp >> 24;
 
-                    if ((pageSize - ii) == 2)
+                    if ((data.Length - ii) == 2)
                         tmp = tmp >> 16;
 
-                    if ((pageSize - ii) == 3)
+                    if ((data.Length - ii) == 3)
                         tmp = tmp >> 8;
 
                     for (uint bb = 0; bb < 4; bb++)
                     {
-                        if (ii < pageSize)
+                        if (ii < data.Length)
                         {
                             if (bb == 0) data[ii++] = (byte)(tmp & 0xFF);
                             if (bb == 1) data[ii++] = (byte)(tmp >> 8 & 0xFF);

@@ -99,14 +99,13 @@ namespace AlgoApi
             var failedPins = Control.DutContinuityCheck(Dut, pinsToCheck);
             if (failedPins.Count > 0)
             {
-                // The failure text is built but never output; only the display state reflects the
-                // failure.
                 var strb = new System.Text.StringBuilder();
 
                 Control.SetDutDisplay(Dut, DutState.Failed);
                 strb.AppendLine(string.Format("DUT {0} Continuity FAIL, on following pins:", Dut.Id));
                 foreach (var pin in failedPins)
                     strb.AppendLine(string.Format("    DUT {0}:{1}", Dut.Id, GetRealPinName(pin.PinName)));
+                Console.Write(strb.ToString());
 
                 // Returns true on failure and false when every pin passes.
                 return true;

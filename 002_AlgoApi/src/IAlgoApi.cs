@@ -54,6 +54,32 @@ namespace AlgoApi
         CrcOnReadBufferMode = 3,
         CrcOnWriteBufferMode = 4,
     };
+    /// <summary>
+    /// I/O voltage of the part; SetSupplyNominal, SetSupplyHigh and SetSupplyLow pick their levels
+    /// from it.
+    /// </summary>
+    public enum VoltageLevel
+    {
+        V1_8,
+        V2_5,
+        V3_3,
+    };
+    public enum SpiCommandList
+    {
+        PageProgramming = 0x02,
+        DualOutputFastRead = 0x3B,
+        WriteSecurityRegister = 0x42,
+        ReadSecurityRegister = 0x48,
+    };
+    public enum BusWidths
+    {
+        SingleBit = 1,
+        DualBit = 2,
+    };
+    public enum AddressWidths
+    {
+        ThreeByte = 3,
+    };
     public interface IAlgoApi
     {
         /// <summary>
@@ -108,7 +134,7 @@ namespace AlgoApi
         /// <param name="value"></param>
         /// <param name="byteCount"></param>
         /// <returns></returns>
-        spiApiResponse WriteRegister(SQspiCommandParameters command, uint value, uint byteCount);
+        spiApiResponse WriteRegister(SQspiCommandParameters command, uint value, uint byteCount = 1);
 
         /// <summary>
         /// Write multiple wrap mode values into flash register.

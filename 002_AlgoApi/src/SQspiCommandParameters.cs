@@ -45,7 +45,7 @@ namespace AlgoApi
             uint cmdBusWidth, uint addressBusWidth, uint dataBusWidth,
             uint addressByteCnt, uint mode, uint dummyClocks,
             uint statusCheckCmd, uint writeEnableCmd,
-            uint statusCheckMask, uint statusCheckExp, uint statusCheckError)
+            uint statusCheckMask, uint statusCheckExp = 0, uint statusCheckError = uint.MaxValue)
         {
             AlgoOpCommand = command;        // debug
 
