@@ -74,10 +74,11 @@ namespace DorvaTix.StdOperations
             // One 4-byte random value is drawn per run and reused as the HMAC key data for every
             // register updated in this run.
             randomBytes = _ref.HsmCall.GetRandom(4);
-            // Root keys are only written when the job process value is 4. Any other flow only
+            // Root keys are only written when the blank check / erase choice is 4 (smart blank
+            // check, erase and blank check: the whole-device setup). Any other choice only
             // refreshes the HMAC key, so the root key must already be in the device or the status
             // check reports it as uninitialized.
-            int ProcessFlow = Convert.ToInt32(_ref.JobProcessEnum);
+            int ProcessFlow = Convert.ToInt32(_ref.JobBceProcessEnum);
 
             // Registers 1 to 4 map to counter addresses 0x00 to 0x03. A failure on one register
             // throws, so later registers are left untouched.

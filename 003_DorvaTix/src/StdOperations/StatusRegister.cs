@@ -51,7 +51,7 @@ namespace DorvaTix.StdOperations
         {
             switch (_parms.JobOperation)
             {
-                case JobOperation.JobProgram:
+                case JobOperation.Program:
                     var wrt = new SQspiCommandParameters("Write Status Register", 1, 1, 1, 1, 1, 0, 0, 5, 6,
                         0xFFFF_FFFE, 0x0000_0000, 0xFFFF_FFFF);
                     var res = _api.WriteRegister(wrt, StatusReg, 1);
@@ -63,10 +63,10 @@ namespace DorvaTix.StdOperations
                     // reports success but does not take still fails the job.
                     VerifyStatusRegister();
                     break;
-                case JobOperation.JobVerify:
+                case JobOperation.Verify:
                     VerifyStatusRegister();
                     break;
-                case JobOperation.JobRead:
+                case JobOperation.Read:
                     var responseData = _api.ReadSpecialData(5, 1, 10);
 
                     Logger.Info(

@@ -11,9 +11,7 @@ using ViperExceptions;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
 using DataIO.Viper.DriverBase.Driver;
-using ViperUtilities;
 using AlgoFoundation;
-using StdSpiAlgorithms.StdOperations;
 using DorvaTix.StdOperations;
 using Newtonsoft.Json;
 
@@ -55,7 +53,7 @@ namespace DorvaTix.SuperAlgo
             // ID.
             byte[] idBuf = new byte[] { 0xFF, 0xFF, 0xFF };
             apiResponseDetails details = FpgaApi.ReadSpecialData(0x9F, 3, 10, 0);
-            if (details.Status != ApiResponseStatus.OK)
+            if (details.Status != spiApiResponseStatus.Success)
             {
                 fail = true;
             }
@@ -86,7 +84,7 @@ namespace DorvaTix.SuperAlgo
             Version = 2;
             AlgoFlavor = 0x00;
 
-            IoVoltage = VoltageLevel.Voltage_3v3;
+            IoVoltage = VoltageLevel.V3_3;
             Manufacturer = ManufacturerList.Custom;
             Keywords = "Serial NOR Flash";
 
@@ -101,7 +99,7 @@ namespace DorvaTix.SuperAlgo
             // 8192 pages of 256 bytes is 2 MiB, the full 16-Mbit array; SuperAlgoErase sizes its
             // 64 KiB blocks from this count.
             NumUserPages = 8192;
-            ClockSpeed = ClockFrequency.MHz5_00;
+            ClockSpeed = ClockFrequency.Mhz4;
 
             // Flat list of 3-byte JEDEC IDs, one triple per part: first Macronix, then Winbond.
             // SuperAlgoIdCheck rejects a length that is not a multiple of 3, and uses the first
@@ -267,7 +265,7 @@ namespace DorvaTix.SuperAlgo
             Queue<DriverOperation> queue = new Queue<DriverOperation>();
             int jobOp = Convert.ToInt32(JobProcessEnum);
 
-            if (ExecutionFlowType.ProgramRange == type)         // PROGRAMMING REQUESTED
+            if (ExecutionFlowType.StandardFlow == type)         // PROGRAMMING REQUESTED
             {
                 // Any job other than program is treated as verify in this flow.
                 StdParameters.JobOperation = (jobOp == (int)BaseAlgo.JobName.program) ? JobOperation.Program : JobOperation.Verify;
@@ -278,7 +276,7 @@ namespace DorvaTix.SuperAlgo
                 if (PreRegionOperations[0].Enabled)
                 {
                     Console.WriteLine($" ********** Programming/Verify: Add Operation to the Queue: {PreRegionOperations[0].Name} ");
-                    queue.Enqueue(new DriverOperation(DriverOperationType.Algorithm, PreRegionOperations[0]));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0]));
                 }
 
                 // Only programming clears the status registers, because a verify job must leave
@@ -286,7 +284,7 @@ namespace DorvaTix.SuperAlgo
                 if (jobOp == (int)BaseAlgo.JobName.program)         // Operation is not VERIFY
                 {
                     Console.WriteLine($" ********** Programming/Verify: Add Operation to the Queue: {PreRegionOperations[1].Name} ");
-                    queue.Enqueue(new DriverOperation(DriverOperationType.Algorithm, PreRegionOperations[1]));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[1]));
                 }
 
                 int jobBce = Convert.ToInt32(JobBceProcessEnum);
@@ -296,7 +294,7 @@ namespace DorvaTix.SuperAlgo
                 // when both are selected.
                 if (jobBce == (int)BceOperation.BceNormalSmartBC)
                 {
-                    Console.WriteLine($"     ****** Add SMART ERASE - BLANK CHECK - Operation to the Queue: {Flash.BlankCheckOperation[0].Name}");
+                    Console.WriteLine($"     ****** Add SMART ERASE - BLANK CHECK - Operation to the Queue: {FlashCrc32.BlankCheckOperation[0].Name}");
                     queue.Enqueue(new DriverOperation(DriverOperationType.SmartBlankCheck, null, new int[] { 0 }));
                 }
 
@@ -310,7 +308,7 @@ namespace DorvaTix.SuperAlgo
 
                 if ((jobBce == (int)BceOperation.BceNormalSmartBC) || (jobBce == (int)BceOperation.BceNormal) || (jobBce == (int)BceOperation.BlankCheck))
                 {
-                    Console.WriteLine($"     ****** Add BLANK CHECK Operation to the Queue: {Flash.BlankCheckOperation[0].Name} ");
+                    Console.WriteLine($"     ****** Add BLANK CHECK Operation to the Queue: {FlashCrc32.BlankCheckOperation[0].Name} ");
                     queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, new int[] { 0 }));
                 }
 
@@ -337,13 +335,13 @@ namespace DorvaTix.SuperAlgo
                     }
                 }
             }
-            else if (ExecutionFlowType.ReadImage == type)       // READ REQUESTED
+            else if (ExecutionFlowType.ReadDevice == type)       // READ REQUESTED
             {
                 // The read flow always runs the ID check, even when it is disabled, and never
                 // modifies the part.
                 StdParameters.JobOperation = JobOperation.Read;
                 Console.WriteLine($"  READ Operation: Add Operation to the Queue: {PreRegionOperations[0].Name} ");
-                queue.Enqueue(new DriverOperation(DriverOperationType.Algorithm, PreRegionOperations[0]));
+                queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0]));
 
                 // A read needs at least one region; an empty or null selection throws instead of
                 // returning a queue with nothing to read.
@@ -361,7 +359,7 @@ namespace DorvaTix.SuperAlgo
             if (PostRegionOperations[0].Enabled)
             {
                 Console.WriteLine($" ********** Add Operation to the Queue: {PostRegionOperations[0].Name} ");
-                queue.Enqueue(new DriverOperation(DriverOperationType.Algorithm, PostRegionOperations[0]));
+                queue.Enqueue(new DriverOperation(DriverOperationType.Run, PostRegionOperations[0]));
             }
             return queue;
         }
@@ -733,7 +731,7 @@ namespace DorvaTix.SuperAlgo
             Logger.Info(_api.CreateStringFromBuffer("ID String: ", details.ResponseData));
 
             // Status is checked after logging, so a failed read is still logged before it throws.
-            if (details.Status != ApiResponseStatus.OK)
+            if (details.Status != spiApiResponseStatus.Success)
             {
                 throw new ViperException(ErrorCodes.VerifyIdFailed,
                                           string.Format("Device ID Error !!! "));
@@ -797,7 +795,7 @@ namespace DorvaTix.SuperAlgo
             apiResponseDetails details = _api.ReadSpecialMemory(cmdBuffer, 16, 4, 8);
             Logger.Info(_api.CreateStringFromBuffer("ISSI Unique ID from device: ",
                                                             details.ResponseData));
-            if (details.Status != ApiResponseStatus.OK)
+            if (details.Status != spiApiResponseStatus.Success)
             {
                 throw new ViperException(ErrorCodes.VerifyIdFailed,
                                           string.Format("Read Unique ID Error !!! "));
@@ -822,7 +820,7 @@ namespace DorvaTix.SuperAlgo
             apiResponseDetails details = _api.ReadSpecialMemory(cmdBuffer, 16, 4, 8);
             Logger.Info(_api.CreateStringFromBuffer("MCX Unique ID from device: ", details.ResponseData));
 
-            if (details.Status != ApiResponseStatus.OK)
+            if (details.Status != spiApiResponseStatus.Success)
             {
                 throw new ViperException(ErrorCodes.VerifyIdFailed,
                                           string.Format("Read Unique ID Error !!! "));

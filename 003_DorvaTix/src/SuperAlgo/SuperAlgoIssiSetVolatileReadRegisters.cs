@@ -48,31 +48,31 @@ public class SuperAlgoIssiSetVolatileReadRegisters : IRun
         if (_parms.SelectedDevice == SelectedDevice.Issi)
         {
             // Get values currently in registers
-            apiResponseDetails response = _api.ReadSpecialData(0x61, 0x01, deviceAddress: 0x0a);
+            apiResponseDetails response = _api.ReadSpecialData(0x61, 0x01, timeout: 0x0a);
             // These values are stored in the shared parameters before the writes below replace
             // them on the chip. Only the first response byte is used, since one byte is requested.
             _parms.CurrentReadRegisterValue = response.ResponseData[0];
-            response = _api.ReadSpecialData(0x81, 0x01, deviceAddress: 0x0a);
+            response = _api.ReadSpecialData(0x81, 0x01, timeout: 0x0a);
             _parms.CurrentExtReadRegisterValue = response.ResponseData[0];
 
             // read register value to clear any residual data
             var volatileReadRegister = new byte[] { 0x63 };
             var dummyData = new byte[] { _readClearValue };
-            _api.WriteSpecialMemory(volatileReadRegister, dummyData, deviceAddress: 0x0a);
+            _api.WriteSpecialMemory(volatileReadRegister, dummyData, 0x0a, 0);
 
             // read register value to clear any residual data
             var volatileReadRegister0x83 = new byte[] { 0x83 };
             var dummyData0x83 = new byte[] { _extReadClearValue };
-            _api.WriteSpecialMemory(volatileReadRegister0x83, dummyData0x83, deviceAddress: 0x0a);
+            _api.WriteSpecialMemory(volatileReadRegister0x83, dummyData0x83, 0x0a, 0);
 
             // The read-back happens after both writes. Any mismatch throws, which stops the job
             // before later operations run.
-            response = _api.ReadSpecialData(0x61, 0x01, deviceAddress: 0x0a);
+            response = _api.ReadSpecialData(0x61, 0x01, timeout: 0x0a);
 
             if (response.ResponseData[0] != _readClearValue)
                 throw new ViperException(ErrorCodes.FailedVoltageTolerance, $" FAIL to set Read Volatile Register - From device:0x{response.ResponseData[0]:X2} - expected 0x{_readClearValue:X2}");
 
-            response = _api.ReadSpecialData(0x81, 0x01, deviceAddress: 0x0a);
+            response = _api.ReadSpecialData(0x81, 0x01, timeout: 0x0a);
 
             if (response.ResponseData[0] != _extReadClearValue)
                 throw new ViperException(ErrorCodes.FailedVoltageTolerance, $" FAIL to set Ext Read Volatile Register - From device:0x{response.ResponseData[0]:X2} - expected 0x{_extReadClearValue:X2}");

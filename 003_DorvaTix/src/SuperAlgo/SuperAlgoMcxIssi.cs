@@ -43,7 +43,7 @@ public class SuperAlgoMcxIssi : SuperAlgo, IDriverOperationQueue
         AlgoTypeVersion = 1;
         Version = 0;
         AlgoFlavor = 0;
-        IoVoltage = VoltageLevel.Volts_1_8;
+        IoVoltage = VoltageLevel.V1_8;
 
         // MI Info
         Manufacturer = ManufacturerList.Custom;
@@ -56,7 +56,7 @@ public class SuperAlgoMcxIssi : SuperAlgo, IDriverOperationQueue
         AdapterListString = "130102";
 
         NumUserPages = 8192;
-        ClockSpeed = ClockFrequency.ClockFrequency_108_0_Mhz;
+        ClockSpeed = ClockFrequency.Mhz50;
 
         ChipId = new byte[] { 0xc2, 0x25, 0x35, 0x9d, 0x70, 0x15 }; // Valid Ids specified in driver dasb
         FootNotes = "Supported Devices:\r\nMacronix - MX25U1635FM1\r\nISSI  - IS25WP016D\r\n";
@@ -140,12 +140,12 @@ public class SuperAlgoMcxIssi : SuperAlgo, IDriverOperationQueue
         Queue<DriverOperation> operationQueue = new();
 
         // 0 means program and verify, and 1 means verify only. Any value other than 0 sets
-        // ERASE_PROGRAM_VERIFY below.
+        // Verify below.
         int setValue = Convert.ToInt32(JobProcessEnum);
 
-        if (type == ExecutionFlowType.NormalRun)
+        if (type == ExecutionFlowType.StandardFlow)
         {
-            StdParameters.JobOperation = (setValue == 0) ? JobOperation.PROGRAM_VERIFY : JobOperation.ERASE_PROGRAM_VERIFY;
+            StdParameters.JobOperation = (setValue == 0) ? JobOperation.Program : JobOperation.Verify;
 
             if (PreRegionOperations[0].Enabled)
             {
@@ -166,12 +166,12 @@ public class SuperAlgoMcxIssi : SuperAlgo, IDriverOperationQueue
 
             if (currChoice == 4)
             {
-                operationQueue.Enqueue(new DriverOperation(DriverOperationType.Erase, null, new[] { 0 }));
+                operationQueue.Enqueue(new DriverOperation(DriverOperationType.SmartBlankCheck, null, new[] { 0 }));
             }
 
             if (currChoice == 4 || currChoice == 3 || currChoice == 1)
             {
-                operationQueue.Enqueue(new DriverOperation(DriverOperationType.ChipErase, EraseOperation));
+                operationQueue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation));
             }
 
             if (currChoice == 4 || currChoice == 3 || currChoice == 2)
@@ -187,7 +187,7 @@ public class SuperAlgoMcxIssi : SuperAlgo, IDriverOperationQueue
                 {
                     if (setValue == 0) // Program And Verify
                     {
-                        operationQueue.Enqueue(new DriverOperation(DriverOperationType.Write, null, new[] { 0 }));
+                        operationQueue.Enqueue(new DriverOperation(DriverOperationType.Program, null, new[] { 0 }));
                         operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new[] { 0 }));
                     }
                     else if (setValue == 1) // Verify Only
@@ -197,7 +197,7 @@ public class SuperAlgoMcxIssi : SuperAlgo, IDriverOperationQueue
                 }
             }
         }
-        else if (type == ExecutionFlowType.OpIdOverride)
+        else if (type == ExecutionFlowType.ReadDevice)
         {
             // In this flow the ID check is always queued, whatever its Enabled flag says.
             StdParameters.JobOperation = 0;
@@ -206,7 +206,7 @@ public class SuperAlgoMcxIssi : SuperAlgo, IDriverOperationQueue
             // A null or empty region list throws, so an override never runs with no region.
             if (enabledRegions is not null && enabledRegions.Length > 0)
             {
-                operationQueue.Enqueue(new DriverOperation(DriverOperationType.OpIdOverride, null, enabledRegions));
+                operationQueue.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions));
             }
             else
             {

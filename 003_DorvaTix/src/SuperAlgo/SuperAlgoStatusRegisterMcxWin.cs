@@ -168,9 +168,9 @@ namespace DorvaTix.SuperAlgo
                 case JobOperation.Verify:
                     VerifyStatusRegister();
                     break;
-                // Retrieve overwrites the configurable properties with values read from the
+                // Read overwrites the configurable properties with values read from the
                 // device, so they no longer hold the configured defaults after this runs.
-                case JobOperation.Retrieve:
+                case JobOperation.Read:
                     if (_parms.SelectedDevice == SelectedDevice.Macronix)
                     {
                         Logger.Info("   DUT{0} - READ  Register  - Macronix ", _parms.DutId);

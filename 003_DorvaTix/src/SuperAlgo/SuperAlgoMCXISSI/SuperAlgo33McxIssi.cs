@@ -43,8 +43,8 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
             // Three 0xFF bytes is what an ID read gives with nothing driving the data line.
             var unusedPins = new byte[] {0xff, 0xff, 0xff};
 
-            var essResponse = FpgaApi.ReadSpecialData(0x9F, 3);
-            if (essResponse.Status != AlgoFoundation.ErrorCodes.Success)
+            var essResponse = FpgaApi.ReadSpecialData(0x9F, 3, 10, 0);
+            if (essResponse.Status != spiApiResponseStatus.Success)
                 result = true;
 
             // Status is checked before this line but the length is still read, so a failed read
@@ -71,7 +71,7 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
             AlgoTypeVersion = 0x01;
             Version = 0x01;
             AlgoFlavor = 0x00;
-            IoVoltage = VoltageLevel.Voltage_3v3;
+            IoVoltage = VoltageLevel.V3_3;
             Manufacturer = ManufacturerList.Custom;
 
             Keywords = "Serial NOR Flash";
@@ -83,7 +83,7 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
             DevicePackage = "SO8";
             AdapterListString = "130102";
             NumUserPages = 0x2000;
-            ClockSpeed = ClockFrequency.Mhz_4;
+            ClockSpeed = ClockFrequency.Mhz4;
             ChipId = new byte[] {0xc2, 0x23, 0x15, 0x9d, 0x60, 0x15};
 
             FootNotes = "Supported Devices:\r\nMacronix - MX25V1635FM1\r\nISSI  - IS25LP016D\r\n";
@@ -191,7 +191,7 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
             var driverOperationsList = new Queue<DriverOperation>();
 
             var job = Convert.ToInt32(JobProcessEnum);
-            if (type == ExecutionFlowType.Standard)
+            if (type == ExecutionFlowType.StandardFlow)
             {
                 // Any job value other than 0 is treated as Verify for register handling.
                 StdParameters.JobOperation = ((job == 0) ? JobOperation.Program : JobOperation.Verify);
@@ -201,24 +201,24 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
                 driverOperationsList.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[1], null));
                 // Clearing the status register runs only for program jobs, so a verify job checks
                 // the device as found.
-                if (job == (int)ProcessEnum.ProcessSelectDeviceIDCheck.Program) // program
+                if (job == (int)BaseAlgo.JobName.program) // program
                     driverOperationsList.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[2], null));
 
                 var jobBCE = Convert.ToInt32(JobBceProcessEnum);
-                // Only the Whole BCE mode adds an Init step before erase and blank check.
-                if (jobBCE == (int)ProcessEnumBCE.ProcessSelectDeviceIDCheck.Whole)
+                // Only the BceNormalSmartBC mode adds a smart blank check before erase and blank check.
+                if (jobBCE == (int)BceOperation.BceNormalSmartBC)
                 {
-                    driverOperationsList.Enqueue(new DriverOperation(DriverOperationType.Init, null, new int[] { 0 }));
+                    driverOperationsList.Enqueue(new DriverOperation(DriverOperationType.SmartBlankCheck, null, new int[] { 0 }));
                 }
-                if ((jobBCE == (int)ProcessEnumBCE.ProcessSelectDeviceIDCheck.Whole) ||
-                    (jobBCE == (int)ProcessEnumBCE.ProcessSelectDeviceIDCheck.WholeWithErase) ||
-                    (jobBCE == (int)ProcessEnumBCE.ProcessSelectDeviceIDCheck.EraseOnly))
+                if ((jobBCE == (int)BceOperation.BceNormalSmartBC) ||
+                    (jobBCE == (int)BceOperation.BceNormal) ||
+                    (jobBCE == (int)BceOperation.Erase))
                 {
                     driverOperationsList.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation, null));
                 }
-                if ((jobBCE == (int)ProcessEnumBCE.ProcessSelectDeviceIDCheck.Whole) ||
-                    (jobBCE == (int)ProcessEnumBCE.ProcessSelectDeviceIDCheck.WholeWithErase) ||
-                    (jobBCE == (int)ProcessEnumBCE.ProcessSelectDeviceIDCheck.BlankCheckOnly))
+                if ((jobBCE == (int)BceOperation.BceNormalSmartBC) ||
+                    (jobBCE == (int)BceOperation.BceNormal) ||
+                    (jobBCE == (int)BceOperation.BlankCheck))
                 {
                     driverOperationsList.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, new int[] { 0 }));
                 }
@@ -240,9 +240,9 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
                 }
 
             }
-            else if (type == ExecutionFlowType.O2RReadDeviceId)
+            else if (type == ExecutionFlowType.ReadDevice)
             {
-                StdParameters.JobOperation = JobOperation.Retrieve;
+                StdParameters.JobOperation = JobOperation.Read;
 
                 // Standard pre-region operations - Verify ID, Set Volatile Read registers
                 driverOperationsList.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0], null));
