@@ -30,13 +30,15 @@ namespace Host
         /// Runs one job: "program", "verify" or "read", the blank check / erase choice, and the enabled
         /// regions with their files (the data to program or compare with, or where a read goes).
         /// Throws on the first failure; the part is powered down and the device info taken in any case.
+        /// configure stands for the user's settings, applied to the driver's steps after Init.
         /// </summary>
-        public void Run(string job, int bce, IDictionary<int, string> regionFiles)
+        public void Run(string job, int bce, IDictionary<int, string> regionFiles, Action<BaseAlgo> configure = null)
         {
             Driver.InitDut(Socket, Socket, Socket, Socket);
             Driver.JobProcessEnum = job == "verify" ? BaseAlgo.JobName.verify : BaseAlgo.JobName.program;
             Driver.JobBceProcessEnum = (BceOperation)bce;
             Driver.Init();
+            configure?.Invoke(Driver);
 
             var errors = new Collection<DriverValidationError>();
             if (Driver.Validate(ref errors))
