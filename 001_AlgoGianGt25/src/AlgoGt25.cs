@@ -3,13 +3,10 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using DorvaTix;
 using DataIO.Viper.DriverInterface.Driver;
-using ViperExceptions = AlgoFoundation.ViperExceptions;
 using ErrorCodes = AlgoFoundation.ErrorCodes;
 using DorvaTix.StdOperations;
 using AlgoFoundation;
 using AlgoApi;
-using AlgoApi.AlgoCheckFailures;
-using DorvaTix.StdOperations.SpiApiOperations;
 using DataIO.LumenX.Utilities;
 using Newtonsoft.Json;
 
@@ -22,6 +19,12 @@ namespace AlgoGianGt25
 
         // Gt25 Status Register Mask
         protected byte[] Gt25StatusRegisterMask = new byte[1] { 0xFC };
+
+        /// <summary>
+        /// The security registers a program job writes, each as its lock bit in status register 2;
+        /// AlgoGt25CheckSecurityRegisterProtection refuses the job when one of them is locked.
+        /// </summary>
+        public byte OtpDataFlags { get; set; }
 
         /// <summary>
         /// Sets the chip identity, timing and pin settings that Init copies into Parameters, so
@@ -61,8 +64,8 @@ namespace AlgoGianGt25
             DriverId = CalculateDriverId(DeviceId, Version, AlgoTypeVersion, AlgoFlavor);
 
             // add few properties
-            ClockSpeed      = ClockFrequency.Speed50MHz;
-            IoVoltage       = (VoltageLevel)NiVoltage.Voltage3300mv;
+            ClockSpeed      = ClockFrequency.Mhz50;
+            IoVoltage       = VoltageLevel.V3_3;
             InitTimeoutMs   = 3000;
             BusyTimeoutMs   = 500;
             PageSize        = 0x100;
@@ -193,19 +196,19 @@ namespace AlgoGianGt25
             Queue<DriverOperation> queue = new Queue<DriverOperation>();
 
             int jobOperation = Convert.ToInt32(JobProcessEnum);
-            if (type == ExecutionFlowType.Initialize)
+            if (type == ExecutionFlowType.StandardFlow)
             {
                 // JobProcessEnum 0 maps to Program; any other value maps to ProgramVerify, which
                 // skips the register clear below.
-                Parameters.JobOperation = (jobOperation == 0) ? JobOperation.Program : JobOperation.ProgramVerify;
+                Parameters.JobOperation = (jobOperation == 0) ? JobOperation.Program : JobOperation.Verify;
 
                 // PowerUpDevice
-                queue.Enqueue(new DriverOperation(DriverOperationType.PerformOperation, PreRegionOperations[0], null));
+                queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0], null));
 
                 // ResetDevice (Hardware Reset, if necessary)
                 if (Parameters.JobOperation == JobOperation.Program)
                 {
-                    queue.Enqueue(new DriverOperation(DriverOperationType.PerformOperation, PreRegionOperations[1], null));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[1], null));
                 }
 
                 // InitializeDataFlash
@@ -213,7 +216,7 @@ namespace AlgoGianGt25
                 // JobBceProcessEnum 4 runs init, erase and finish; 3 runs erase and finish; 1 runs
                 // erase only; 2 runs finish only; any other value runs none of the three.
                 if (jobBceProcessEnum == 4)
-                    queue.Enqueue(new DriverOperation(DriverOperationType.InitializeDataFlash, null, enabledRegions));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.SmartBlankCheck, null, enabledRegions));
 
                 // EraseDevice - Erase Flash
                 if (jobBceProcessEnum == 4 || jobBceProcessEnum == 3 || jobBceProcessEnum == 1)
@@ -221,7 +224,7 @@ namespace AlgoGianGt25
 
                 // FinishDataFlash
                 if (jobBceProcessEnum == 4 || jobBceProcessEnum == 3 || jobBceProcessEnum == 2)
-                    queue.Enqueue(new DriverOperation(DriverOperationType.FinishDataFlash, null, enabledRegions));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
 
                 // ProgramDevice - Program selected regions in Flash
                 if (enabledRegions != null && enabledRegions.Length > 0)
@@ -231,17 +234,17 @@ namespace AlgoGianGt25
                     switch (jobOperation)
                     {
                         case 0: // Program Device
-                            queue.Enqueue(new DriverOperation(DriverOperationType.ProgramVerify, null, enabledRegions));
-                            queue.Enqueue(new DriverOperation(DriverOperationType.BulkVerify, null, enabledRegions));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                         case 1: // Verify Device (Silicon: Target File), Fast Verify BulkVerify.
-                            queue.Enqueue(new DriverOperation(DriverOperationType.BulkVerify, null, enabledRegions));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                     }
                 }
 
             }
-            else if (type == ExecutionFlowType.Test)
+            else if (type == ExecutionFlowType.ReadDevice)
             {
                 Parameters.JobOperation = JobOperation.None;
 
@@ -249,7 +252,7 @@ namespace AlgoGianGt25
                 // returning an empty queue.
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
-                    queue.Enqueue(new DriverOperation(DriverOperationType.Test, null, enabledRegions));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions));
                 }
                 else
                 {
@@ -262,9 +265,9 @@ namespace AlgoGianGt25
             {
                 // In Initialize, disabled post-ops are dropped, which is how regions get skipped;
                 // Test ignores that flag.
-                if (op.Enabled || type == ExecutionFlowType.Test) // post-ops always run in Test, ignoring skip functionality
+                if (op.Enabled || type == ExecutionFlowType.ReadDevice) // post-ops always run in Test, ignoring skip functionality
                 {
-                    queue.Enqueue(new DriverOperation(DriverOperationType.PerformOperation, op, null));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Run, op, null));
                 }
             }
 

@@ -1,6 +1,5 @@
 using AlgoApi;
 using DataIO.Viper.DriverInterface.Driver;
-using ViperExceptions = AlgoFoundation.ViperExceptions;
 using ErrorCodes = AlgoFoundation.ErrorCodes;
 using DataIO.Logger;
 using System;

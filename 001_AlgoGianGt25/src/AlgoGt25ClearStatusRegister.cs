@@ -1,12 +1,9 @@
 using AlgoApi;
 using DataIO.Viper.DriverInterface.Driver;
-using ViperExceptions = AlgoFoundation.ViperExceptions;
 using ErrorCodes = AlgoFoundation.ErrorCodes;
-using DorvaTix.StdOperations.SpiApiOperations;
 using DataIO.Logger;
 using System;
 using System.Collections.ObjectModel;
-using AlgoApi.Helpers;
 
 namespace AlgoGianGt25
 {

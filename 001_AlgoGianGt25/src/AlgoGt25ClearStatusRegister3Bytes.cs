@@ -2,9 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using DataIO.Logger;
 using ViperErrorCodes = AlgoFoundation.ErrorCodes;
-using ViperException = AlgoFoundation.ViperExceptions.ViperException;
 using DataIO.Viper.DriverInterface.Driver;
-using ViperExceptions = AlgoFoundation.ViperExceptions;
 using ErrorCodes = AlgoFoundation.ErrorCodes;
 using AlgoApi;
 
@@ -13,11 +11,7 @@ namespace AlgoGianGt25
     [Serializable]
     public class AlgoGt25ClearStatusRegister3Bytes : IRun
     {
-        /// <summary>
-        /// The field is static, so the most recently built instance sets the OTP mask for every
-        /// instance.
-        /// </summary>
-        private static byte _maskOtpBitsRegister2;
+        private byte _maskOtpBitsRegister2;
         private AlgoApi.IAlgoFpgaV04 _apiV04;
         private AlgoGt25AlgorithmSettings _parms;
         private byte _clearValue1;

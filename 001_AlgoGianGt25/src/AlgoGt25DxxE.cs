@@ -9,7 +9,6 @@ using AlgoFoundation;
 using DorvaTix;
 using DorvaTix.StdOperations;
 using ErrorCodes = AlgoFoundation.ErrorCodes;
-using AlgoApi.SettingsAndResults;
 using Newtonsoft.Json;
 
 namespace AlgoGianGt25
@@ -42,7 +41,7 @@ namespace AlgoGianGt25
                 // The driver ID depends on DeviceId, Version, AlgoTypeVersion and AlgoFlavor.
                 // Changing any of them gives a different ID.
                 DriverId = CalculateDriverId(DeviceId, Version, AlgoTypeVersion, AlgoFlavor);
-                ClockSpeed = ClockFrequency.MHz_30;
+                ClockSpeed = ClockFrequency.Mhz25;
                 IoVoltage = VoltageLevel.V3_3;
                 InitTimeoutMs = 3000;
                 BusyTimeoutMs = 500;
@@ -115,9 +114,7 @@ namespace AlgoGianGt25
                 PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, Parameters));
                 PreRegionOperations.Add(new AlgoGt25UniqueID(FpgaApiV04, Parameters));
                 PreRegionOperations.Add(new AlgoGt25ReadStatusRegister(FpgaApiV04, Parameters));
-                // The arguments 1 and 0x60 are passed as shown. 0x60 is the standard chip-erase
-                // opcode on serial flash.
-                PreRegionOperations.Add(new AlgoGt25ClearStatusRegister(FpgaApiV04, Parameters, 1, 0x60, 0, 0));
+                PreRegionOperations.Add(new AlgoGt25ClearStatusRegister(FpgaApiV04, Parameters, 1, Gt25StatusRegisterDefault[0], 0, 0));
 
                 PostRegionOperations.Add(new AlgoGt25StatusRegister(FpgaApiV04, Parameters, 0));
 
@@ -174,23 +171,23 @@ namespace AlgoGianGt25
 
                 // Jobs of any other flow type queue only the post-region operations that are
                 // enabled.
-                if (type == ExecutionFlowType.IsProcessingJob) {
+                if (type == ExecutionFlowType.StandardFlow) {
 
                     // A JobProcessEnum of 0 selects erase and program. Any other value selects
                     // blank check, erase and program.
-                    Parameters.JobOperation = (debugSettingEnumValues == 0 ? JobOperation.EraseAndProgram : JobOperation.BlankCheckEraseAndProgram);
+                    Parameters.JobOperation = (debugSettingEnumValues == 0 ? JobOperation.Program : JobOperation.Verify);
 
                     // PreRegionOperations are picked by index, so the order they are added in Init
                     // must stay as ID check, unique ID, read status, clear status. Reordering
                     // those Add calls changes which step runs here.
-                    operations.Enqueue(new DriverOperation(DriverOperationType.OperationFromList, PreRegionOperations[0], null));
-                    operations.Enqueue(new DriverOperation(DriverOperationType.OperationFromList, PreRegionOperations[1], null));
-                    operations.Enqueue(new DriverOperation(DriverOperationType.OperationFromList, PreRegionOperations[2], null));
+                    operations.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0], null));
+                    operations.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[1], null));
+                    operations.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[2], null));
                     // The status register is cleared only in the erase-and-program flow. The
                     // blank-check flow leaves it as read.
-                    if (Parameters.JobOperation == JobOperation.EraseAndProgram)
+                    if (Parameters.JobOperation == JobOperation.Program)
                     {
-                        operations.Enqueue(new DriverOperation(DriverOperationType.OperationFromList, PreRegionOperations[3], null));
+                        operations.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[3], null));
                     }
 
                     int debugStressSettingEnumValues = Convert.ToInt32(JobBceProcessEnum);
@@ -199,7 +196,7 @@ namespace AlgoGianGt25
                     // A value outside these adds none of these steps.
                     if (debugStressSettingEnumValues == 4)
                     {
-                        operations.Enqueue(new DriverOperation(DriverOperationType.ClearFlashImage, null, enabledRegions));
+                        operations.Enqueue(new DriverOperation(DriverOperationType.SmartBlankCheck, null, enabledRegions));
                     }
                     if (debugStressSettingEnumValues == 4 || debugStressSettingEnumValues == 3 || debugStressSettingEnumValues == 1)
                     {
@@ -207,7 +204,7 @@ namespace AlgoGianGt25
                     }
                     if (debugStressSettingEnumValues == 4 || debugStressSettingEnumValues == 3 || debugStressSettingEnumValues == 2)
                     {
-                        operations.Enqueue(new DriverOperation(DriverOperationType.PopulateFlashImage, null, enabledRegions));
+                        operations.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                     }
                     
                     // With no enabled region, this job still runs the ID, status and erase steps
@@ -218,24 +215,24 @@ namespace AlgoGianGt25
                         switch (debugSettingEnumValues) {
                             case 0: //Erase and Program
                                 //Program and CRC
-                                operations.Enqueue(new DriverOperation(DriverOperationType.ProgramEnabledRegions, null, enabledRegions));
-                                operations.Enqueue(new DriverOperation(DriverOperationType.VerifyEnabledRegions, null, enabledRegions));
+                                operations.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
+                                operations.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                                 break;
                             case 1: // Blank Check Erase and Program
-                                operations.Enqueue(new DriverOperation(DriverOperationType.VerifyEnabledRegions, null, enabledRegions));
+                                operations.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                                 break;
                         }
                     }
                 }
-                else if (type == ExecutionFlowType.IsProcessingJob2) {
-                    Parameters.JobOperation = JobOperation.Crc32;
+                else if (type == ExecutionFlowType.ReadDevice) {
+                    Parameters.JobOperation = JobOperation.Read;
                     // The CRC flow reads only the chip ID and unique ID. The status register is
                     // not read, so the status fields logged for this job keep the values left by
                     // the last reset.
-                    operations.Enqueue(new DriverOperation(DriverOperationType.OperationFromList, PreRegionOperations[0], null));
-                    operations.Enqueue(new DriverOperation(DriverOperationType.OperationFromList, PreRegionOperations[1], null));
+                    operations.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0], null));
+                    operations.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[1], null));
                     if (enabledRegions != null && enabledRegions.Length != 0) {
-                        operations.Enqueue(new DriverOperation(DriverOperationType.CalcFlashCrc, null, enabledRegions)); //Flash CRC
+                        operations.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions)); //Flash CRC
                     } else {
                         // A CRC job with no enabled region cannot produce a checksum, so it is
                         // rejected before anything is queued.
@@ -246,8 +243,8 @@ namespace AlgoGianGt25
                 foreach (IRun op in PostRegionOperations) {
                     // Post-region operations always run in the CRC flow, even when disabled. In
                     // the processing flow they run only when enabled.
-                    if (op.Enabled || (type == ExecutionFlowType.IsProcessingJob2)) {
-                        operations.Enqueue(new DriverOperation(DriverOperationType.OperationFromList, op, null));
+                    if (op.Enabled || (type == ExecutionFlowType.ReadDevice)) {
+                        operations.Enqueue(new DriverOperation(DriverOperationType.Run, op, null));
                     }
                 }
 

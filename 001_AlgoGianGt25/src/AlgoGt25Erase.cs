@@ -2,14 +2,10 @@ using System;
 using AlgoApi;
 using DorvaTix;
 using DorvaTix.StdOperations;
-using DorvaTix.StdOperations.SpiApiOperations;
-using DorvaTix.StdOperations.SpiApiOperations.GenericCommands;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
 using System.Collections.ObjectModel;
-using ViperExceptions = AlgoFoundation.ViperExceptions;
 using ErrorCodes = AlgoFoundation.ErrorCodes;
-using V02 = DorvaTix.V02;
 
 namespace AlgoGianGt25
 {

@@ -10,7 +10,7 @@ namespace Host
     public class JobRunner
     {
         /// <summary>The libraries whose drivers the host can load.</summary>
-        private static readonly System.Reflection.Assembly[] DriverLibraries = { typeof(BaseAlgo).Assembly };
+        private static readonly System.Reflection.Assembly[] DriverLibraries = { typeof(BaseAlgo).Assembly, typeof(AlgoGianGt25.AlgoGt25).Assembly };
 
         public FpgaSocket Socket { get; }
         public BaseAlgo Driver { get; }

@@ -50,8 +50,8 @@ namespace AlgoGianGt25.AlgoGt25Q
 			// computed after they are set.
 			DriverId = CalculateDriverId(DeviceId, Version, AlgoTypeVersion, AlgoFlavor);
 
-			ClockSpeed = ClockFrequency.Frequency50Mhz;
-			IoVoltage = VoltageLevel.Voltage1p8;
+			ClockSpeed = ClockFrequency.Mhz50;
+			IoVoltage = VoltageLevel.V1_8;
 
 			InitTimeoutMs = 3000;
 			BusyTimeoutMs = 500;
@@ -247,7 +247,7 @@ namespace AlgoGianGt25.AlgoGt25Q
 			var queue = new Queue<DriverOperation>();
 			int jobOperation = Convert.ToInt32(JobProcessEnum);
 
-			if (type == ExecutionFlowType.Bce)
+			if (type == ExecutionFlowType.StandardFlow)
 			{
 				// A job process value of 0 means program then verify, and every other value is
 				// treated as verify only. The region switch below, however, only handles 0 and 1.
@@ -262,20 +262,30 @@ namespace AlgoGianGt25.AlgoGt25Q
 					Parameters.JobOperation = JobOperation.Verify;
 				}
 
-				// The first three pre-region steps always run in this order before any erase or
-				// region work: ID check, security register protection check, then unique ID read.
-				queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[0], null));
-				queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[1], null));
-				queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[2], null));
+				// The security registers a program job writes (regions 1-3): register n locks with
+				// status register 2 bit 2+n.
+				OtpDataFlags = 0;
+				if (Parameters.JobOperation == JobOperation.Program && enabledRegions != null)
+				{
+					foreach (int region in enabledRegions.Where(r => r >= 1 && r <= 3))
+						OtpDataFlags |= (byte)(0x04 << region);
+				}
+
+				// The first four pre-region steps always run in this order before any erase or
+				// region work: ID check, security register protection check, unique ID read, then
+				// status register read.
+				queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0], null));
+				queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[1], null));
+				queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[2], null));
+				queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[3], null));
 
 				// Some programming devices have security registers that will prevent programming
 				// if certain bits are not set, program them here for the those devices.
 				if (Parameters.JobOperation == JobOperation.Program)
 				{
-					// PreRegionOperations[3] reads the status register and is queued only for a
-					// program job, so a verify-only job never captures the status before
-					// programming.
-					queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[3], null));
+					// PreRegionOperations[4] clears the status registers and is queued only for a
+					// program job, so a verify-only job leaves them as found.
+					queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[4], null));
 				}
 
 				// The job BCE value selects the steps that follow: 4 queues region start, erase
@@ -283,13 +293,13 @@ namespace AlgoGianGt25.AlgoGt25Q
 				// queues only erase. Any other value queues none of them.
 				var Bce = Convert.ToInt32(JobBceProcessEnum);
 				// handle region begin/end
-				if (Bce == 4) queue.Enqueue(new DriverOperation(DriverOperationType.RegionStart, null, enabledRegions));
+				if (Bce == 4) queue.Enqueue(new DriverOperation(DriverOperationType.SmartBlankCheck, null, enabledRegions));
 
 				// 	handle erase
 				if (Bce == 4 || Bce == 3 || Bce == 1) queue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation, null));
 
 				// handle region begin/end
-				if (Bce == 4 || Bce == 3 || Bce == 2) queue.Enqueue(new DriverOperation(DriverOperationType.RegionEnd, null, enabledRegions));
+				if (Bce == 4 || Bce == 3 || Bce == 2) queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
 
 				//	handle the region execution and read/write backs
 
@@ -303,30 +313,30 @@ namespace AlgoGianGt25.AlgoGt25Q
 						// Bce: Program->Verify
 						case 0:     // also known as JobOperation.ProgramVerify
 							{
-								queue.Enqueue(new DriverOperation(DriverOperationType.ProgramRegion, null, enabledRegions));
-								queue.Enqueue(new DriverOperation(DriverOperationType.VerifyRegion, null, enabledRegions));
+								queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
+								queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
 								break;
 							}
 						// Bce: Verify Only
 						case 1:     // also known as JobOperation.Verify
 							{
-								queue.Enqueue(new DriverOperation(DriverOperationType.VerifyRegion, null, enabledRegions));
+								queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
 								break;
 							}
 					}
 				}
 			}
-			else if (type == ExecutionFlowType.C2)
+			else if (type == ExecutionFlowType.ReadDevice)
 			{
 				// A C2 flow is always a read job. It runs only the ID check and the protection
 				// check, and it needs at least one enabled region or it throws.
 				Parameters.JobOperation = JobOperation.Read;
-				queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[0], null));
-				queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, PreRegionOperations[1], null));
+				queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0], null));
+				queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[1], null));
 
 				if (enabledRegions != null && enabledRegions.Length > 0)
 				{
-					queue.Enqueue(new DriverOperation(DriverOperationType.ReadRegion, null, enabledRegions));
+					queue.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions));
 				}
 				else
 				{
@@ -339,9 +349,9 @@ namespace AlgoGianGt25.AlgoGt25Q
 				// Post-region operations always run in a C2 flow, even when disabled, so the
 				// status register is still reported after a read. In other flows they run only
 				// when enabled.
-				if (operation.Enabled || type == ExecutionFlowType.C2)
+				if (operation.Enabled || type == ExecutionFlowType.ReadDevice)
 				{
-					queue.Enqueue(new DriverOperation(DriverOperationType.RunOperation, operation, null));
+					queue.Enqueue(new DriverOperation(DriverOperationType.Run, operation, null));
 				}
 			}
 

@@ -45,8 +45,8 @@ namespace AlgoGianGt25.AlgoGt25QxxH
             Gt25StatusRegisterMask = new byte[] {0xFC, 0x7A, 0xF8 };
             // DriverId is derived from these four values, so they must be set before this line.
             DriverId = CalculateDriverId(DeviceId, Version, AlgoTypeVersion, AlgoFlavor);
-            ClockSpeed = ClockFrequency.Frequency_9MHz;
-            IoVoltage = VoltageLevel.Level_3p30V;
+            ClockSpeed = ClockFrequency.Mhz8;
+            IoVoltage = VoltageLevel.V3_3;
             InitTimeoutMs = 3000;
             BusyTimeoutMs = 500;
             PageSize = 0x100;
@@ -204,24 +204,34 @@ namespace AlgoGianGt25.AlgoGt25QxxH
             if (type == ExecutionFlowType.StandardFlow)
             {
                 // Set operation type for UI
-                Parameters.JobOperation = procType == 0 ? JobOperation.Erase : JobOperation.FullFlow;
+                Parameters.JobOperation = procType == 0 ? JobOperation.Program : JobOperation.Verify;
+
+                // The security registers a program job writes (regions 1-3): register 1 locks with
+                // status register 2 bit 5, register 2 with bit 4, register 3 with bit 3.
+                OtpDataFlags = 0;
+                if (Parameters.JobOperation == JobOperation.Program && enabledRegions != null)
+                {
+                    foreach (int region in enabledRegions.Where(r => r >= 1 && r <= 3))
+                        OtpDataFlags |= (byte)(0x40 >> region);
+                }
 
                 // Settings independent from region list selected
-                queue.Enqueue(new DriverOperation(DriverOperationType.PreRegion, PreRegionOperations[0], null));
-                queue.Enqueue(new DriverOperation(DriverOperationType.PreRegion, PreRegionOperations[1], null));
-                queue.Enqueue(new DriverOperation(DriverOperationType.PreRegion, PreRegionOperations[2], null));
-                if (Parameters.JobOperation == JobOperation.Erase)
+                queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0], null));
+                queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[1], null));
+                queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[2], null));
+                queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[3], null));
+                if (Parameters.JobOperation == JobOperation.Program)
                 {
-                    // The status-register clear runs only in an erase job, and it runs before any
+                    // The status-register clear runs only in a program job, and it runs before any
                     // erase so protection bits cannot block it.
-                    queue.Enqueue(new DriverOperation(DriverOperationType.PreRegion,
-                        PreRegionOperations[3], null)); // Clear Bytes
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Run,
+                        PreRegionOperations[4], null)); // Clear Bytes
                 }
 
                 var procEraseVerify = Convert.ToInt32(JobBceProcessEnum);
                 // With erase/verify setting 4, a blank check runs first, then erase, then verify
                 // blank. Setting 3 erases and verifies, 1 only erases, and 2 only verifies.
-                if (procEraseVerify == 4) queue.Enqueue(new DriverOperation(DriverOperationType.CheckBlankState, null, enabledRegions));
+                if (procEraseVerify == 4) queue.Enqueue(new DriverOperation(DriverOperationType.SmartBlankCheck, null, enabledRegions));
 
                 // Erase only - Perform Erase process
                 if (procEraseVerify == 4 || procEraseVerify == 3 || procEraseVerify == 1)
@@ -232,7 +242,7 @@ namespace AlgoGianGt25.AlgoGt25QxxH
                 // Verify only - Perform blank check
                 if (procEraseVerify == 4 || procEraseVerify == 3 || procEraseVerify == 2)
                 {
-                    queue.Enqueue(new DriverOperation(DriverOperationType.VerifyBlank, null, enabledRegions));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                 }
 
                 // Only perform if regions are selected
@@ -257,8 +267,8 @@ namespace AlgoGianGt25.AlgoGt25QxxH
                 Parameters.JobOperation = JobOperation.Read;
 
                 // Settings independent from region list selected
-                queue.Enqueue(new DriverOperation(DriverOperationType.PreRegion, PreRegionOperations[0], null));
-                queue.Enqueue(new DriverOperation(DriverOperationType.PreRegion, PreRegionOperations[1], null));
+                queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0], null));
+                queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[1], null));
 
                 // Perform read of device.
                 if (enabledRegions != null && enabledRegions.Length > 0)
@@ -280,7 +290,7 @@ namespace AlgoGianGt25.AlgoGt25QxxH
                 // flow they run only if enabled.
                 if (operation.Enabled || type == ExecutionFlowType.ReadDevice)
                 {
-                    queue.Enqueue(new DriverOperation(DriverOperationType.PreRegion, operation, null));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Run, operation, null));
                 }
             }
 
@@ -320,53 +330,10 @@ namespace AlgoGianGt25.AlgoGt25QxxH
 
         public void Run()
         {
-            // Parts of 256 pages or fewer (64 KiB) use 4K sector erase. Larger parts use 64K block
-            // erase.
-            if (_parms.NumUserPages <= 256)
+            EraseFlash(_api, _parms);
+
+            if (_parms.NumUserPages > 256)
             {
-                var cmdParameters = new SQspiCommandParameters(
-                    "Erase Command - 4K", 0x20, 1, 1, 1, 3, 0x00, 0x00, 5, 6, 0xFFFFFFFE, 0x00, 0xFFFFFFFF);
-
-                // The bound is in 4K sectors (NumUserPages / 16) and page steps by 16, with 16
-                // sectors of 4K per call starting at page << 12.
-                for (uint page = 0; page < _parms.NumUserPages / 16; page += 16)
-                {
-                    uint byteAddress = page << 12;
-                    _api.EraseDevice(cmdParameters, 16u, 4096u, byteAddress, 4096u);
-                    spiApiResponse response = _api.EndVerifyData(20000);
-                    if (response.Fail)
-                    {
-                        throw new ViperException(ErrorCodes.EraseDeviceFail,
-                            $"{response.ResponseString} at address 0x{(byteAddress):X} - status 0x{response.ResponseValue:X8}");
-                    }
-                }
-            }
-            else
-            {
-                var cmdParameters = new SQspiCommandParameters(
-                    "Block Erase Command - 64K", 0xD8, 1, 1, 1, 3, 0x00, 0x00, 5, 6, 0xFFFFFFFE, 0x00, 0xFFFFFFFF);
-                // When the settings enable 4-byte addressing, the 0xDC command with a 4-byte
-                // address is used instead of 0xD8.
-                if (this._parms.Support4ByteAddressing)
-                    cmdParameters = new SQspiCommandParameters(
-                        "Block Erase Command - 64K - 4 byte", 0xDC, 1, 1, 1, 4, 0x00, 0x00, 5, 6, 0xFFFFFFFE, 0x00, 0xFFFFFFFF);
-
-                // The bound is in 64K blocks (NumUserPages / 256), but page steps by 8 and the
-                // address is page << 16. With 65536 user pages the loop runs for page 0, 8, ...
-                // 248, and each EraseDevice call covers 8 blocks of 64K, so the whole 16 MiB is
-                // covered.
-                for (uint page = 0; page < _parms.NumUserPages / 256; page += 8)
-                {
-                    uint byteAddress = page << 16;
-                    _api.EraseDevice(cmdParameters, 8u, 65536u, byteAddress, 65536u);
-                    spiApiResponse response = _api.EndVerifyData(20000);
-                    if (response.Fail)
-                    {
-                        throw new ViperException(ErrorCodes.EraseDeviceFail,
-                            $"{response.ResponseString} at address 0x{(byteAddress):X} - status 0x{response.ResponseValue:X8}");
-                    }
-                }
-
                 // Security registers are only erased on this 64K branch. The 4K branch never
                 // erases them.
                 var erase = new SQspiCommandParameters(
@@ -399,6 +366,60 @@ namespace AlgoGianGt25.AlgoGt25QxxH
                     }
 
                     mask >>= 1;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Erases the flash array: 4K sectors for parts of up to 256 pages, 64K blocks otherwise.
+        /// </summary>
+        internal static void EraseFlash(IAlgoFpgaV04 api, AlgoGt25AlgorithmSettings parms)
+        {
+            // Parts of 256 pages or fewer (64 KiB) use 4K sector erase. Larger parts use 64K block
+            // erase.
+            if (parms.NumUserPages <= 256)
+            {
+                var cmdParameters = new SQspiCommandParameters(
+                    "Erase Command - 4K", 0x20, 1, 1, 1, 3, 0x00, 0x00, 5, 6, 0xFFFFFFFE, 0x00, 0xFFFFFFFF);
+
+                // The bound is in 4K sectors (NumUserPages / 16) and page steps by 16, with 16
+                // sectors of 4K per call starting at page << 12.
+                for (uint page = 0; page < parms.NumUserPages / 16; page += 16)
+                {
+                    uint byteAddress = page << 12;
+                    api.EraseDevice(cmdParameters, 16u, 4096u, byteAddress, 4096u);
+                    spiApiResponse response = api.EndVerifyData(20000);
+                    if (response.Fail)
+                    {
+                        throw new ViperException(ErrorCodes.EraseDeviceFail,
+                            $"{response.ResponseString} at address 0x{(byteAddress):X} - status 0x{response.ResponseValue:X8}");
+                    }
+                }
+            }
+            else
+            {
+                var cmdParameters = new SQspiCommandParameters(
+                    "Block Erase Command - 64K", 0xD8, 1, 1, 1, 3, 0x00, 0x00, 5, 6, 0xFFFFFFFE, 0x00, 0xFFFFFFFF);
+                // When the settings enable 4-byte addressing, the 0xDC command with a 4-byte
+                // address is used instead of 0xD8.
+                if (parms.Support4ByteAddressing)
+                    cmdParameters = new SQspiCommandParameters(
+                        "Block Erase Command - 64K - 4 byte", 0xDC, 1, 1, 1, 4, 0x00, 0x00, 5, 6, 0xFFFFFFFE, 0x00, 0xFFFFFFFF);
+
+                // The bound is in 64K blocks (NumUserPages / 256), but page steps by 8 and the
+                // address is page << 16. With 65536 user pages the loop runs for page 0, 8, ...
+                // 248, and each EraseDevice call covers 8 blocks of 64K, so the whole 16 MiB is
+                // covered.
+                for (uint page = 0; page < parms.NumUserPages / 256; page += 8)
+                {
+                    uint byteAddress = page << 16;
+                    api.EraseDevice(cmdParameters, 8u, 65536u, byteAddress, 65536u);
+                    spiApiResponse response = api.EndVerifyData(20000);
+                    if (response.Fail)
+                    {
+                        throw new ViperException(ErrorCodes.EraseDeviceFail,
+                            $"{response.ResponseString} at address 0x{(byteAddress):X} - status 0x{response.ResponseValue:X8}");
+                    }
                 }
             }
         }
