@@ -32,14 +32,7 @@ namespace AlgoGianGt25
         protected uint Address(long page) => (uint)((_memPageOffset + page) * _parms.OtpPageSize);
 
         /// <summary>Page p of the data handed in, filled with 0xFF past its end.</summary>
-        protected byte[] DataPage(long page)
-        {
-            var bytes = Enumerable.Repeat((byte)0xFF, _parms.OtpPageSize).ToArray();
-            long start = page * _parms.OtpPageSize;
-            if (_data != null && start < _data.Length)
-                Array.Copy(_data, start, bytes, 0, Math.Min(bytes.Length, _data.Length - start));
-            return bytes;
-        }
+        protected byte[] DataPage(long page) => FlashRange.Fill(_data, page * _parms.OtpPageSize, _parms.OtpPageSize, 0xFF);
 
         protected byte[] ReadPage(long page)
         {

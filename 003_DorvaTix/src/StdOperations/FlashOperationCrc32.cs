@@ -57,12 +57,14 @@ namespace DorvaTix.StdOperations
                 yield return (first, Math.Min(SubRangePages, Pages - first));
         }
 
-        /// <summary>The region's bytes of the data handed in, filled with the blank value past its end.</summary>
-        public byte[] Slice(byte[] data, long first, long count, byte blank)
+        /// <summary>The pages' bytes of the data handed in, filled with the blank value past its end.</summary>
+        public byte[] Slice(byte[] data, long first, long count, byte blank) => Fill(data, first * PageSize, count * PageSize, blank);
+
+        /// <summary>length bytes of data from start, filled with the blank value past its end.</summary>
+        public static byte[] Fill(byte[] data, long start, long length, byte blank)
         {
-            var slice = new byte[count * PageSize];
+            var slice = new byte[length];
             Array.Fill(slice, blank);
-            long start = first * PageSize;
             if (data != null && start < data.Length)
                 Array.Copy(data, start, slice, 0, Math.Min(slice.Length, data.Length - start));
             return slice;
@@ -92,6 +94,25 @@ namespace DorvaTix.StdOperations
 
         protected abstract void RunSubRange(long first, long count);
 
+        /// <summary>Loads the sub-range's part of the data handed in as the socket's target data.</summary>
+        protected byte[] LoadTarget(long first, long count)
+        {
+            var slice = _range.Slice(_data, first, count, _parms.BlankState);
+            _api.SetTargetData(slice.Length, slice);
+            return slice;
+        }
+
+        /// <summary>Waits for the operation begun; a failure goes to Failures and fails the job.</summary>
+        protected void Finish(spiApiResponse begin, ErrorCodes code, string what)
+        {
+            spiApiResponse resp = begin.Fail ? begin : _api.EndVerifyData();
+            if (resp.Fail)
+            {
+                _parms.Failures = resp.ResponseString;
+                throw new ViperException(code, $" {what} failed - {resp.ResponseString} ");
+            }
+        }
+
         public override byte[] PutData(byte[] dat)
         {
             _data = dat;
@@ -113,16 +134,8 @@ namespace DorvaTix.StdOperations
 
         protected override void RunSubRange(long first, long count)
         {
-            var slice = _range.Slice(_data, first, count, _parms.BlankState);
-            _api.SetTargetData(slice.Length, slice);
-            spiApiResponse resp = _api.BeginWriteData(_command, count, _range.PageSize, first, _range.PageSize);
-            if (!resp.Fail)
-                resp = _api.EndVerifyData();
-            if (resp.Fail)
-            {
-                _parms.Failures = resp.ResponseString;
-                throw new ViperException(ErrorCodes.ProgrammingError, $" Program failed - {resp.ResponseString} ");
-            }
+            var slice = LoadTarget(first, count);
+            Finish(_api.BeginWriteData(_command, count, _range.PageSize, first, _range.PageSize), ErrorCodes.ProgrammingError, "Program");
             _parms.ProgrammedBytes += slice.Length;
         }
     }
@@ -177,16 +190,8 @@ namespace DorvaTix.StdOperations
 
         protected override void RunSubRange(long first, long count)
         {
-            var slice = _range.Slice(_data, first, count, _parms.BlankState);
-            _api.SetTargetData(slice.Length, slice);
-            spiApiResponse resp = _api.BeginVerifyData(_command, count, _range.PageSize, _range.PageSize, first, _range.PageSize);
-            if (!resp.Fail)
-                resp = _api.EndVerifyData();
-            if (resp.Fail)
-            {
-                _parms.Failures = resp.ResponseString;
-                throw new ViperException(ErrorCodes.CompareError, $" Verify failed - {resp.ResponseString} ");
-            }
+            LoadTarget(first, count);
+            Finish(_api.BeginVerifyData(_command, count, _range.PageSize, _range.PageSize, first, _range.PageSize), ErrorCodes.CompareError, "Verify");
         }
     }
 
