@@ -15,6 +15,7 @@ namespace HostStubs
         private byte[] _lastRead = Array.Empty<byte>();
         private List<byte> _frame;
         private int _frameReadPosition;
+        private int _frameChipSelect;
         private uint _crc;
 
         /// <summary>The chip in the socket, or null when the socket is empty.</summary>
@@ -94,8 +95,6 @@ namespace HostStubs
                 _frame = null;
             }
         }
-
-        private int _frameChipSelect;
 
         private void Run(byte opcode)
         {
