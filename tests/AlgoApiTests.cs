@@ -127,6 +127,9 @@ namespace Tests
         {
             var (socket, api) = Open("GT25Q16");
             Support.Pattern(0x2000).CopyTo(socket.Chip.Memory, 0);
+            api.SetTargetData(0x400, socket.Chip.Memory);
+            Assert.False(api.BeginVerifyData(Read, 4, 256, 256, 0, 256).Fail);
+            Assert.False(api.EndVerifyData(1000).Fail);
             Assert.False(api.SendCommand(out _, 0x06));
             Assert.Equal(0x02, api.ReadSpecialData(0x05, 1, 10).ResponseData[0]);
             Assert.False(api.SendCommand(out _, 0x20, 0x1000, 3));

@@ -117,7 +117,7 @@ namespace HostStubs
                         status = (control & 0x1) != 0 ? FifoWrite(chip, opcode, control) : FifoRead(chip, opcode);
                     else if ((control & 0x1) != 0)
                         status = _registers[8] == 0 ? RegisterWrite(chip, opcode, control) : PageProgram(chip, opcode, control);
-                    else if ((control & 0x40) != 0)
+                    else if ((control & 0x40) != 0 && _registers[7] != 0)
                         status = Verify(chip, opcode, (control & (1u << 31)) != 0);
                     else if (_registers[7] != 0)
                         _lastRead = CrcRead(Pages(chip, opcode).SelectMany(p => p).ToArray());
