@@ -209,6 +209,29 @@ namespace Tests
             var comparingAll = new AlgoGt25ClearStatusRegister3Bytes(api, settings);
             ignoringLocks.Run();
             Assert.Throws<ViperException>(comparingAll.Run);
+
+            new AlgoGt25ClearStatusRegister3Bytes(api, new AlgoGt25AlgorithmSettings(null)).Run();
+            Assert.Equal(new byte[] { 0x00, 0x08, 0x00 }, new[] { socket.Chip.Register(0x05)[0], socket.Chip.Register(0x35)[0], socket.Chip.Register(0x15)[0] });
+        }
+
+        [Fact]
+        public void StepsThatTestStatusRegisterBitsStopWhenTheReadFails()
+        {
+            var socket = new FpgaSocket(Support.Chip("GT25Q128"));
+            socket.Chip.Register(0x35)[0] = 0x20;
+            var failing = Support.FailingFifoReads(new AlgoFpgaApiv04(socket, socket, socket, socket), 0x35);
+            var settings = new AlgoGt25AlgorithmSettings(new AlgoGianGt25.AlgoGt25QxxH.AlgoGt25QxxH { OtpDataFlags = 0x20 })
+            {
+                Gt25StatusRegisterMask = new byte[] { 0xFC, 0x7A, 0xF8 }, NumUserPages = 0x10000, OtpPageSize = 256
+            };
+            var steps = new DataIO.Viper.DriverInterface.Driver.IRun[]
+            {
+                new AlgoGt25CheckSecurityRegisterProtection(failing, settings),
+                new AlgoGt25ClearStatusRegister3Bytes(failing, settings),
+                new AlgoGianGt25.AlgoGt25QxxH.AlgoGt25QxxHEraseWithOtpSupport(failing, settings, 2, 0xFFF0),
+            };
+            foreach (var step in steps)
+                Assert.Equal(ErrorCodes.ReadError, Assert.Throws<ViperException>(step.Run).ErrorCode);
         }
     }
 }

@@ -1,3 +1,5 @@
+using System.Reflection;
+using AlgoApi;
 using HostStubs;
 
 namespace Tests
@@ -25,6 +27,33 @@ namespace Tests
             var data = new byte[length];
             new Random(seed).NextBytes(data);
             return data;
+        }
+
+        /// <summary>
+        /// The socket driver api, except that a FIFO read of opcode fails as a state machine timeout
+        /// reports it: Fail set and no data unpacked.
+        /// </summary>
+        public static IAlgoFpgaV04 FailingFifoReads(IAlgoFpgaV04 api, byte opcode)
+        {
+            var proxy = DispatchProxy.Create<IAlgoFpgaV04, FailingFifoReadProxy>();
+            ((FailingFifoReadProxy)(object)proxy).Init(api, opcode);
+            return proxy;
+        }
+
+        public class FailingFifoReadProxy : DispatchProxy
+        {
+            private IAlgoFpgaV04 _api;
+            private byte _opcode;
+
+            internal void Init(IAlgoFpgaV04 api, byte opcode) => (_api, _opcode) = (api, opcode);
+
+            protected override object Invoke(MethodInfo method, object[] args)
+            {
+                if (method.Name != nameof(IAlgoFpgaV04.ReadDataFifo) || ((SQspiCommandParameters)args[0]).Instruction != _opcode)
+                    return method.Invoke(_api, args);
+                args[4] = new byte[(uint)args[2] * (uint)args[3]];
+                return new spiApiResponse { Fail = true, ResponseString = "State machine Timeout ERROR" };
+            }
         }
 
         /// <summary>CRC-32 (IEEE) of data, the reference for the socket's CRC engine.</summary>

@@ -20,11 +20,10 @@ namespace AlgoGianGt25
         public AlgoGt25AlgorithmSettings(AlgoGt25 classRef)
         {
             Ref = classRef;
-            // Both arrays hold one byte and start at zero; Init does not fill them in.
-            Gt25StatusRegisterDefault = new byte[1];
-            // Operations index this mask at [1] and [2], which throws IndexOutOfRangeException
-            // with a one-byte array.
-            Gt25StatusRegisterMask = new byte[1];
+            // Both arrays hold a byte for each of status registers 1-3 and start at zero; Init does
+            // not fill them in.
+            Gt25StatusRegisterDefault = new byte[3];
+            Gt25StatusRegisterMask = new byte[3];
         }
     }
 }

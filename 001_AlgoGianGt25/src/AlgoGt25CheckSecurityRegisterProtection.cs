@@ -39,9 +39,9 @@ namespace AlgoGianGt25
             byte OtpDataFlags = _parms.Ref.OtpDataFlags;
             SQspiCommandParameters cmdParmsRead = new SQspiCommandParameters(
                 "Read Status Register 2", 0x35, 1, 1, 1, 0, 0, 0);  // SPI Mode: (Cmd, Addr, Data) = (1, 1, 1)
-            // The response status is not checked here, so the bit test below runs on whatever
-            // buffer comes back.
             spiApiResponse response = _apiV04.ReadDataFifo(cmdParmsRead, 0, 1, 1, out byte[] bufferResponse);
+            if (response.Fail)
+                throw new ViperExceptions.ViperException(ErrorCodes.ReadError, "Unable to Read Status Register 2");
 
             // Starts at 0x08 and shifts three times, testing bits 3, 4 and 5 (masks 0x08, 0x10 and
             // 0x20), which the message calls LB1-3.

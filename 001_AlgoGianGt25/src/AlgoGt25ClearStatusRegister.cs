@@ -95,8 +95,6 @@ namespace AlgoGianGt25
                 {
                     throw new ViperExceptions.ViperException(ErrorCodes.ReadError, "Unable to Read Status Register 2");
                 }
-                // Needs a mask of at least two bytes; Gt25StatusRegisterMask as created in the
-                // settings holds one byte.
                 if (_clearValue2 != (bufferResponse[0] & _parms.Gt25StatusRegisterMask[1])) // Considering Status Register read only bits in this comparison
                 {
                     throw new ViperExceptions.ViperException(ErrorCodes.ClearStatusRegisterError,
@@ -126,8 +124,6 @@ namespace AlgoGianGt25
                 {
                     throw new ViperExceptions.ViperException(ErrorCodes.ReadError, "Unable to Read Status Register 3");
                 }
-                // Needs a mask of three bytes, so a count above 2 requires the settings mask to be
-                // enlarged first.
                 if (_clearValue3 != (bufferResponse[0] & _parms.Gt25StatusRegisterMask[2])) // Considering Status Register read only bits in this comparison
                 {
                     throw new ViperExceptions.ViperException(ErrorCodes.ClearStatusRegisterError,

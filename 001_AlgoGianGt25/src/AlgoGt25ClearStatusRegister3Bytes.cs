@@ -56,9 +56,10 @@ namespace AlgoGianGt25
 
             SQspiCommandParameters cmdParmsReadSr = new SQspiCommandParameters(
             "Read Status Register 1", 0x05, 1, 1, 1, 0, 0, 0);  // SPI Mode: (Cmd, Addr, Data) = (1, 1, 1)
-            // Unlike the writes, the read responses are not checked for failure; the comparison
-            // runs on whatever buffer was returned.
             response = _apiV04.ReadDataFifo(cmdParmsReadSr, 0, 1, 1, out byte[] bufferResponse);
+
+            if (response.Fail)
+                throw new ViperExceptions.ViperException(ErrorCodes.ReadError, "Unable to Read Status Register 1");
 
             if ((_clearValue1) != (bufferResponse[0] & _parms.Gt25StatusRegisterMask[0])) // Considering Status Register read only bits in this comparison
             {
@@ -77,6 +78,9 @@ namespace AlgoGianGt25
             cmdParmsReadSr = new SQspiCommandParameters(
             "Read Status Register 2", 0x35, 1, 1, 1, 0, 0, 0);  // SPI Mode: (Cmd, Addr, Data) = (1, 1, 1)
             response = _apiV04.ReadDataFifo(cmdParmsReadSr, 0, 1, 1, out byte[] bufferResponse2);
+
+            if (response.Fail)
+                throw new ViperExceptions.ViperException(ErrorCodes.ReadError, "Unable to Read Status Register 2");
 
             // Register 2 is filtered by both the OTP mask and the settings mask, so OTP bits that
             // stay set do not fail the check.
@@ -98,7 +102,9 @@ namespace AlgoGianGt25
             "Read Status Register 3", 0x15, 1, 1, 1, 0, 0, 0);  // SPI Mode: (Cmd, Addr, Data) = (1, 1, 1)
             response = _apiV04.ReadDataFifo(cmdParmsReadSr3, 0, 1, 1, out byte[] bufferResponse3);
 
-            // Reads mask index 2, so the settings mask needs three bytes or this line throws.
+            if (response.Fail)
+                throw new ViperExceptions.ViperException(ErrorCodes.ReadError, "Unable to Read Status Register 3");
+
             if ((_clearValue3) != (bufferResponse3[0] & _parms.Gt25StatusRegisterMask[2])) // Considering Status Register read only bits in this comparison
             {
                 throw new ViperExceptions.ViperException(ErrorCodes.ClearStatusRegisterError, $"Status Register 3 - Bit:[7-0] - Expected:0x{_clearValue3:X} - Actual:0x{bufferResponse3[0]:X} ");

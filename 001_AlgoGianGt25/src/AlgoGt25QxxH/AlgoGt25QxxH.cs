@@ -343,6 +343,8 @@ namespace AlgoGianGt25.AlgoGt25QxxH
                 // Status register 2 is read once before the loop, so all three lock bits come from
                 // the same snapshot.
                 var result =_api.ReadDataFifo(readCmd, 0,1,1, out var regVal);
+                if (result.Fail)
+                    throw new ViperException(ErrorCodes.ReadError, "Unable to Read Status Register 2");
                 // Bit 5 of status register 2 is checked for the first security register, then bits
                 // 4 and 3 after each shift. A set bit means that register is locked, so the erase
                 // for it is skipped instead of being issued and failing.
