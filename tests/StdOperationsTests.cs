@@ -122,6 +122,14 @@ namespace Tests
             var error = Assert.Throws<ViperException>(mismatch.Run);
             Assert.Equal(ErrorCodes.RegisterWriteFailed, error.ErrorCode);
             Assert.Contains("Signature Mismatch", error.Message);
+
+            foreach (var (bce, register) in new[] { (BceOperation.BceNormalSmartBC, "Write Root Key Register"), (BceOperation.BceNormal, "Update HMAC Register") })
+            {
+                var (_, busy, _) = Rpmc("01", bce);
+                var polling = Task.Run(busy.Run);
+                Assert.True(Task.WaitAny(new[] { polling }, TimeSpan.FromSeconds(60)) == 0, "still polling a busy device");
+                Assert.Contains(register + " timeout", polling.Exception.InnerException.Message);
+            }
         }
 
         [Fact]

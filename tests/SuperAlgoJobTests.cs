@@ -51,12 +51,20 @@ namespace Tests
             verify.Run("verify", 0, Region(TempFile(image)));
 
             description.Registers["35"] = "08";
+            description.Registers["15"] = "E0";
             var read = new JobRunner(SuperAlgo, description);
             var output = TempFile();
             read.Run("read", 0, Region(output));
             Assert.Equal(image, File.ReadAllBytes(output).Take(image.Length));
-            Assert.Equal(0x08, Step<SuperAlgoStatusRegisterMcxWin>(read.Driver).WinStatusReg2);
+            var registers = Step<SuperAlgoStatusRegisterMcxWin>(read.Driver);
+            Assert.Equal((0x08, 0xE0), (registers.WinStatusReg2, registers.WinStatusReg3));
             Assert.DoesNotContain(read.Socket.Chip.Log, t => t.Opcode == 0x02 || t.Opcode == 0xD8);
+
+            new JobRunner(SuperAlgo, description).Run("verify", 0, Region(TempFile(image)), d =>
+            {
+                var step = Step<SuperAlgoStatusRegisterMcxWin>(d);
+                (step.WinStatusReg2, step.WinStatusReg3) = (registers.WinStatusReg2, registers.WinStatusReg3);
+            });
         }
 
         [Fact]

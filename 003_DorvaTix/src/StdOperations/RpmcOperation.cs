@@ -268,11 +268,11 @@ namespace DorvaTix.StdOperations
                 byte[] readStatus;
                 statusReadResponse = _api.ReadDataFifo(ReadStatus, 0, 1, 1, out readStatus);
 
-                // Busy reads do not count toward the 1000-try limit; only unrecognised status
-                // values do.
+                // Busy reads and unrecognised status values both count toward the 1000-try limit.
                 if ((readStatus[0] & 0x81) == 0x01)
                 {
                     //Processing Command
+                    maxTries++;
                 }
                 else if (readStatus[0] == 0x80)
                 {
@@ -318,6 +318,7 @@ namespace DorvaTix.StdOperations
                 if ((readStatus[0] & 0x81) == 0x01)
                 {
                     //Processing Command
+                    maxTries++;
                 }
                 else if (readStatus[0] == 0x80)
                 {

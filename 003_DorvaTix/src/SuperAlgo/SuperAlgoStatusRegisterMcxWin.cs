@@ -199,8 +199,8 @@ namespace DorvaTix.SuperAlgo
                         //STATUS1
                         var result = _api.ReadSpecialData(0x05, 1, 10, 0);
                         Logger.Info(_api.CreateStringFromBuffer("Read - Status Register1: ", result.ResponseData));
-                        // Winbond values are stored unmasked here, while the verify path masks the
-                        // device value before comparing.
+                        // Winbond values are stored unmasked here; the verify path compares them
+                        // with the device value under the mask.
                         WinStatusReg1 = result.ResponseData[0];
 
                         //STATUS2
@@ -278,15 +278,15 @@ namespace DorvaTix.SuperAlgo
         }
 
         /// <summary>
-        /// Only the device value is masked, so a configured value with bits outside the mask can
-        /// never match and always fails.
+        /// Both sides are masked, so bits outside the mask in the configured value (such as a raw
+        /// value stored by Read) do not cause a failure.
         /// </summary>
         private void WinbondVerifyStatusRegister()
         {
             //STATUS1
             var response = _api.ReadSpecialData(0x05, 1, 10, 0);
             var winStatusRegister1 = (byte)(response.ResponseData[0] & _parms.Win25RegisterMask[0]);
-            if (WinStatusReg1 != winStatusRegister1)
+            if ((WinStatusReg1 & _parms.Win25RegisterMask[0]) != winStatusRegister1)
             {
                 throw new ViperException(ErrorCodes.VerifyRefRegFailed,
                     $"Status Register1 - Bit:[7-0] - Expected:0x{WinStatusReg1:X} - Actual:0x{winStatusRegister1:X} ");
@@ -295,7 +295,7 @@ namespace DorvaTix.SuperAlgo
             //STATUS2
             response = _api.ReadSpecialData(0x35, 1, 10, 0);
             var winStatusRegister2 = (byte)(response.ResponseData[0] & _parms.Win25RegisterMask[1]);
-            if (WinStatusReg2 != winStatusRegister2)
+            if ((WinStatusReg2 & _parms.Win25RegisterMask[1]) != winStatusRegister2)
             {
                 throw new ViperException(ErrorCodes.VerifyRefRegFailed,
                     $"Status Register2 - Bit:[15-8] - Expected:0x{WinStatusReg2:X} - Actual:0x{winStatusRegister2:X} ");
@@ -304,7 +304,7 @@ namespace DorvaTix.SuperAlgo
             //STATUS3
             response = _api.ReadSpecialData(0x15, 1, 10, 0);
             var winStatusRegister3 = (byte) (response.ResponseData[0] & _parms.Win25RegisterMask[2]);
-            if (WinStatusReg3 != winStatusRegister3)
+            if ((WinStatusReg3 & _parms.Win25RegisterMask[2]) != winStatusRegister3)
             {
                 throw new ViperException(ErrorCodes.VerifyRefRegFailed,
                     $"Status Register3 - Bit:[23-16] - Expected:0x{WinStatusReg3:X} - Actual:0x{winStatusRegister3:X} ");
