@@ -523,6 +523,7 @@ namespace AlgoApi
       {
         ret.Fail = true;
         ret.ResponseString = "Error in expected modulo of page size";
+        return ret;
       }
       uint reducePollCntBy = numberOfSlices;
       ResetCommandInterface();

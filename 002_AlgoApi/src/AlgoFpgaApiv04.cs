@@ -267,10 +267,9 @@ namespace AlgoApi
             // page length must be modulo 4 bytes
             if ((pageSize % 4) != 0)
             {
-                // A bad page size is recorded but the read still runs, so the caller must check
-                // Fail itself.
                 response.Fail = true;
                 response.ResponseString = "Error in expected modulo of page size";
+                return response;
             }
 
             // Custom read command uses count as slice count
