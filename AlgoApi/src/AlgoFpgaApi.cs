@@ -164,7 +164,7 @@ namespace AlgoApi
       // gives 0x01000103.
       _addrAndMode_WidthAndCntReg.Write(0x01000100 | addressByteCount);
       _dummyCntDataWidth.Write(0x00000101);
-      _cmd_reg.Write((uint)command);
+      _cmd_reg.Write(command);
       // A 10 ms limit makes WaitForSmNotBusyStatus busy-poll without sleeping.
       if (WaitForSmNotBusyStatus(10, out statusValue))
       {
@@ -196,7 +196,7 @@ namespace AlgoApi
       value = 0x01000000 | addressByteCount;
       value |= (0x00000f00 & ((uint)busWidth << 8));
       _addrAndMode_WidthAndCntReg.Write(value);
-      _cmd_reg.Write((uint)command);
+      _cmd_reg.Write(command);
       if (WaitForSmNotBusyStatus(10, out statusValue))
       {
         Console.WriteLine($"  SendCommand() ERROR  0x{statusValue:X}");
@@ -588,7 +588,7 @@ namespace AlgoApi
       // The select line is EX2 when chip select 2 is enabled (_chipSelect 8), otherwise EX1.
       ChipSelectPin(false, ((_chipSelect == 8) ? 2 : 1));
       _control_reg.WriteBitMask(ManualWriteMode | _chipSelect, 0, _BitCntOfSix); //ManualCmd
-      _cmd_reg.Write((uint)command);
+      _cmd_reg.Write(command);
       WaitForSmNotBusyStatus(timeout, out statusValue);
       _control_reg.WriteBitMask(ManualReadMode | _chipSelect, 0, _BitCntOfSix); //Read Cmd Mode
       int currByteCount = 1;
@@ -596,7 +596,7 @@ namespace AlgoApi
       while (currByteCount <= dataLength)
       {
         _spi_page_size.Write(0x04);
-        _cmd_reg.Write((byte)command); //9 - Excess clock cycles
+        _cmd_reg.Write(command); //9 - Excess clock cycles
         WaitForSmNotBusyStatus(timeout, out statusValue);
         uint value1 = _data_read.Read();
         // ReverseEndian followed by the MSB-first ToArray gives the bytes of _data_read lowest
@@ -815,12 +815,12 @@ namespace AlgoApi
     }
 
     /// <summary>
-    /// Selects EX1 unless CsPinCnt is 2, in which case it selects EX2.
+    /// Selects EX1 unless chipSelectNumber is 2, in which case it selects EX2.
     /// </summary>
-    public void ChipSelectPin(bool value, int CsPinCnt)
+    public void ChipSelectPin(bool value, int chipSelectNumber)
     {
       IPinResource PinVar = _control.PinResources.Find(x => x.PinName == "EX1");
-      if (CsPinCnt == 2)
+      if (chipSelectNumber == 2)
       {
         PinVar = _control.PinResources.Find(x => x.PinName == "EX2");
 
@@ -1090,7 +1090,7 @@ namespace AlgoApi
     private static void DelayUs(uint val)
     {
       uint delay = ((val & 0x000000ff) << 24) | ((val & 0x0000ff00) << 8) | ((val & 0x00ff0000) >> 8) | ((val & 0xff000000) >> 24);
-      for (long i = 0; i < (uint)val; i++)
+      for (long i = 0; i < val; i++)
       {
         if ((val & 0x00000001) == 0x00000001)
         {

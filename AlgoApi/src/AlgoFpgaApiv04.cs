@@ -130,8 +130,8 @@ namespace AlgoApi
             // adress is offset
             uint memoryOffsetAddress = (uint)(pageLength * sliceOffset);
 
-            // Use increment size to be size in bytes
-            uint _increment_size = (uint)(pageLength * numberOfPages);
+            // Total size in bytes
+            uint totalByteCount = (uint)(pageLength * numberOfPages);
 
             // page length must be modulo 4 bytes
             if ((pageLength % 4) != 0)
@@ -162,7 +162,7 @@ namespace AlgoApi
             _dummyCntDataWidth.Write(cmdRegisterValues);
 
             // Set address byte count, and widths, mode byte count
-            cmdRegisterValues = (uint)(0x01000000 | command.AddressByteCount);
+            cmdRegisterValues = 0x01000000 | command.AddressByteCount;
             cmdRegisterValues |= (0x00000F00 & (command.AddrBusWidth << 8));
             _addrAndMode_WidthAndCntReg.Write(cmdRegisterValues);
 
@@ -174,7 +174,7 @@ namespace AlgoApi
             _spi_page_size.Write((uint)pageLength);
 
             // Set byte count
-            _spi_read_bytes.Write((uint)_increment_size);
+            _spi_read_bytes.Write(totalByteCount);
 
             // Set Page Size increment
             _pageSizeIncrement.Write((uint)pageSizeInc);
@@ -203,8 +203,8 @@ namespace AlgoApi
 
             // adress is offset
             uint memoryOffsetAddress = (uint)(sliceSizeByte * sliceOffset);
-            // Use increment size to be size in bytes
-            uint _increment_size = (uint)(pageLength * numberOfPages);
+            // Total size in bytes
+            uint totalByteCount = (uint)(pageLength * numberOfPages);
 
             // page length must be modulo 4 bytes
             if ((pageLength % 4) != 0)
@@ -240,7 +240,7 @@ namespace AlgoApi
             _spi_page_size.Write((uint)pageLength);
 
             // Set read byte count (number of byte to be read from SPI port (Used for VerifyData and Read)
-            _spi_read_bytes.Write((uint)_increment_size);
+            _spi_read_bytes.Write(totalByteCount);
 
             // Set Page Size increment
             _pageSizeIncrement.Write((uint)pageSizeInc);
@@ -297,7 +297,7 @@ namespace AlgoApi
             _timeout.Write(9000000); // (maximum count)
 
             // Offset (number of pages to skip (index*pagesize))
-            _address_in_reg.Write((uint)memorySliceOffSet * pageSize);
+            _address_in_reg.Write(memorySliceOffSet * pageSize);
 
             // Page size
             _spi_page_size.Write(pageSize);
@@ -370,13 +370,13 @@ namespace AlgoApi
             _dummyCntDataWidth.Write(cmdRegisterValues);
 
             // Set address byte count, and widths, mode byte count
-            cmdRegisterValues = (uint)(0x01000000 | command.AddressByteCount);
+            cmdRegisterValues = 0x01000000 | command.AddressByteCount;
             // The command width is put in the address width field here, unlike erase and verify,
             // which use AddrBusWidth.
             cmdRegisterValues |= (0x00000F00 & (command.CmdBusWidth << 8));
             _addrAndMode_WidthAndCntReg.Write(cmdRegisterValues);
             _address_in_reg.Write(address);
-            _spi_page_count.Write((uint)1);
+            _spi_page_count.Write(1);
             _spi_page_size.Write((uint)data.Length);
 
             // Configure BIT MASKS in Control
@@ -417,7 +417,7 @@ namespace AlgoApi
             _dummyCntDataWidth.Write(cmdRegisterValues);
 
             // Set address byte count, and widths, mode byte count
-            cmdRegisterValues = (uint)(0x01000000 | command.AddressByteCount);
+            cmdRegisterValues = 0x01000000 | command.AddressByteCount;
             cmdRegisterValues |= (0x00000F00 & command.CmdBusWidth << 8);
             _addrAndMode_WidthAndCntReg.Write(cmdRegisterValues);
 
@@ -444,7 +444,7 @@ namespace AlgoApi
             response = EndVerifyData(8000);
             if (response.Fail)
             {
-                System.Console.WriteLine("   DUT{0} - Failed FIFO READ - {1}", (object)this._dut, (object)response.ResponseString);
+                Console.WriteLine("   DUT{0} - Failed FIFO READ - {1}", _dut, response.ResponseString);
             }
             else
             {
@@ -514,7 +514,7 @@ namespace AlgoApi
             _dummyCntDataWidth.Write(cmdRegisterValues);
 
             // Set address byte count, and widths, mode byte count
-            cmdRegisterValues = (uint)(0x01000000 | command.AddressByteCount);
+            cmdRegisterValues = 0x01000000 | command.AddressByteCount;
             cmdRegisterValues |= (0x00000F00 & (command.AddrBusWidth << 8));
             _addrAndMode_WidthAndCntReg.Write(cmdRegisterValues);
 
@@ -538,11 +538,11 @@ namespace AlgoApi
             _cmd_reg.Write(command.Instruction);
 
             // Wait until status check is done
-            spiApiResponse extra = EndVerifyData(9000);
+            response = EndVerifyData(9000);
 
             // Restore Control Register Settings
             _control_reg.WriteBitMask(0, 31, 1);
-            return extra;
+            return response;
         }
 
         /// <summary>
@@ -578,15 +578,12 @@ namespace AlgoApi
                     break;
             }
 
-            uint val = _control_reg.Read();
-
-            return val;
+            return _control_reg.Read();
         }
 
         public long GetCrcResultRegisterValue()
         {
-            long returnValue = _crcResultReg.Read();
-            return returnValue;
+            return _crcResultReg.Read();
         }
 
         // This is very useful functiont to debug when tweeking with registers.

@@ -105,9 +105,9 @@ namespace AlgoApi
         void ResetPin(bool value);
 
         /// <summary>
-        /// Arguments are the pin state and a chip-select index.
+        /// Sets the select line of chip select 1 (EX1) or 2 (EX2) to the given state.
         /// </summary>
-        void ChipSelectPin(bool value1, int value2);
+        void ChipSelectPin(bool value, int chipSelectNumber);
 
         void ScopeSignalPin(bool value);
 
@@ -201,7 +201,7 @@ namespace AlgoApi
         /// <param name="timeout"></param>
         /// <param name="delay"></param>
         /// <returns></returns>
-        apiResponseDetails ReadSpecialData(byte command, uint Length, uint timeout, int delay = 0);
+        apiResponseDetails ReadSpecialData(byte command, uint dataLength, uint timeout, int delay = 0);
         /// <summary>
         ///    This is the lowest level API method that allows full programming of a qSPI instruction.
         ///    It takes a QspiSpecial arguments so that it can be called by an AlgoCommand
