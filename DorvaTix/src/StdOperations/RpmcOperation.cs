@@ -86,7 +86,7 @@ namespace DorvaTix.StdOperations
             {
                 byte[] PrivateRpmcKeyData = _ref.HsmCall.getDataObject(PrivateRpmcKey1.Handle);
                 byte[] CommandData = getCommandData(opCodeWritePrivateKey, cmdTypeWritePrivateKey, 0x00, reserved, PrivateRpmcKeyData);
-                if (ProcessFlow == 4)
+                if (ProcessFlow == (int)BceOperation.BceNormalSmartBC)
                 {
                     spiApiResponse writeStatus = _api.WriteCmdFifoData(WriteKeyParameters, 0, CommandData);
                     if (writeStatus.Fail)
@@ -110,7 +110,7 @@ namespace DorvaTix.StdOperations
             {
                 byte[] PrivateRpmcKeyData = _ref.HsmCall.getDataObject(PrivateRpmcKey2.Handle);
                 byte[] CommandData = getCommandData(opCodeWritePrivateKey, cmdTypeWritePrivateKey, 0x01, reserved, PrivateRpmcKeyData);
-                if (ProcessFlow == 4)
+                if (ProcessFlow == (int)BceOperation.BceNormalSmartBC)
                 {
                     spiApiResponse writeStatus = _api.WriteCmdFifoData(WriteKeyParameters, 0, CommandData);
                     if (writeStatus.Fail)
@@ -132,7 +132,7 @@ namespace DorvaTix.StdOperations
             {
                 byte[] PrivateRpmcKeyData = _ref.HsmCall.getDataObject(PrivateRpmcKey3.Handle);
                 byte[] CommandData = getCommandData(opCodeWritePrivateKey, cmdTypeWritePrivateKey, 0x02, reserved, PrivateRpmcKeyData);
-                if (ProcessFlow == 4)
+                if (ProcessFlow == (int)BceOperation.BceNormalSmartBC)
                 {
                     spiApiResponse writeStatus = _api.WriteCmdFifoData(WriteKeyParameters, 0, CommandData);
                     if (writeStatus.Fail)
@@ -154,7 +154,7 @@ namespace DorvaTix.StdOperations
             {
                 byte[] PrivateRpmcKeyData = _ref.HsmCall.getDataObject(PrivateRpmcKey4.Handle);
                 byte[] CommandData = getCommandData(opCodeWritePrivateKey, cmdTypeWritePrivateKey, 0x03, reserved, PrivateRpmcKeyData);
-                if (ProcessFlow == 4)
+                if (ProcessFlow == (int)BceOperation.BceNormalSmartBC)
                 {
                     spiApiResponse writeStatus = _api.WriteCmdFifoData(WriteKeyParameters, 0, CommandData);
                     if (writeStatus.Fail)
@@ -214,28 +214,28 @@ namespace DorvaTix.StdOperations
         /// </summary>
         private byte[] updateCommandData(byte opCode, byte cmdType, byte counterAddress, byte reserved, byte[] rootKey, byte[] keyData)
         {
-            byte[] commmandData = new byte[39];
+            byte[] commandData = new byte[39];
             // The signing key for the update is HMAC(rootKey, keyData), not the root key itself,
             // so the device must derive the same value from its stored root key.
             byte[] rootKeyHmacSHA256 = getHmacSha256(keyData, rootKey);
             byte[] updateHmacMessage = new byte[] { opCode, cmdType, counterAddress, reserved, keyData[0], keyData[1], keyData[2], keyData[3] };
             byte[] updateHmacSHA256 = getHmacSha256(updateHmacMessage, rootKeyHmacSHA256);
 
-            commmandData[0] = cmdType;     //Payload Size
-            commmandData[1] = counterAddress;
-            commmandData[2] = reserved;
+            commandData[0] = cmdType;     //Payload Size
+            commandData[1] = counterAddress;
+            commandData[2] = reserved;
 
             for (int i = 0; i < keyData.Length; i++)
             {
-                commmandData[3 + i] = keyData[i];
+                commandData[3 + i] = keyData[i];
             }
 
             for (int i = 0; i < updateHmacSHA256.Length; i++)
             {
-                commmandData[7 + i] = updateHmacSHA256[i];
+                commandData[7 + i] = updateHmacSHA256[i];
             }
 
-            return commmandData;
+            return commandData;
         }
 
         /// <summary>
@@ -246,8 +246,7 @@ namespace DorvaTix.StdOperations
         {
             using (HMACSHA256 hmac = new HMACSHA256(key))
             {
-                byte[] hmacSha256Result = hmac.ComputeHash(message);
-                return hmacSha256Result;
+                return hmac.ComputeHash(message);
             }
         }
 

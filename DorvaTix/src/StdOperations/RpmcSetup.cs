@@ -70,7 +70,7 @@ namespace DorvaTix.StdOperations
             _parms = parameters;
             Enabled = true;
 
-            WriteKey = new SQspiCommandParameters("RPMC Write", 0x9B, 1, (uint)1, (uint)1, 1, 0, 0);
+            WriteKey = new SQspiCommandParameters("RPMC Write", 0x9B, 1, 1, 1, 1, 0, 0);
             // Differs from the WriteKey parameters only in its opcode, 0x96, which reads the
             // status.
             ReadStatus = new SQspiCommandParameters("RPMC Read Status", 0x96, 1, 1, 1, 1, 0, 0);
@@ -103,7 +103,7 @@ namespace DorvaTix.StdOperations
             // call.
             counterAddress = 0;  // Counter to Set (0, 1, 2, 3)
 
-            byte cmdTypeWritePrivatKey = 0x00;
+            byte cmdTypeWritePrivateKey = 0x00;
 
             // Set the root key 
             byte[] sharedSecretKey = new byte[32];
@@ -119,7 +119,7 @@ namespace DorvaTix.StdOperations
             HmacData = new byte[4];
             HmacData[0] = 0x9b;
             HmacData[1] = (byte)counterAddress;
-            HmacData[2] = cmdTypeWritePrivatKey;
+            HmacData[2] = cmdTypeWritePrivateKey;
 
             Logger.Info(_api.CreateStringFromBuffer(" hmacMessage: ", HmacData));
 
@@ -140,7 +140,7 @@ namespace DorvaTix.StdOperations
             // Send the setup to the RPMC
             byte[] SetKeyData = new byte[62];
 
-            SetKeyData[0] = cmdTypeWritePrivatKey;  // Payload Size
+            SetKeyData[0] = cmdTypeWritePrivateKey;  // Payload Size
 
             for (byte i = 0; i < 32; i++)
                 SetKeyData[2 + i] = sharedSecretKey[i];
@@ -150,7 +150,7 @@ namespace DorvaTix.StdOperations
             Logger.Info(_api.CreateStringFromBuffer("Writing Data - Set Key: ", SetKeyData));
 
             // Write the key to the RPMC
-            var result = _api.WriteCmdFifoData(WriteKey, counterAddress, SetKeyData);
+            _api.WriteCmdFifoData(WriteKey, counterAddress, SetKeyData);
 
             // Get the Response
             _api.ReadDataFifo(ReadStatus, counterAddress, 1, 0x31, out status);
@@ -167,7 +167,7 @@ namespace DorvaTix.StdOperations
             if (status[0] == 0x80) Logger.Info(_api.CreateStringFromBuffer(" Passed to set new Root Key - Status:0x{0:X2} ", status));
 
             // Setup the HMAC and load it into the RPMC Device
-            UpdateHmac(sharedSecretKey, 1, cmdTypeWritePrivatKey);
+            UpdateHmac(sharedSecretKey, 1, cmdTypeWritePrivateKey);
         }
 
         /// <summary>
@@ -180,8 +180,7 @@ namespace DorvaTix.StdOperations
         {
             using (HMACSHA256 hmac = new HMACSHA256(keyByte))
             {
-                byte[] retVal = hmac.ComputeHash(message);
-                return retVal;
+                return hmac.ComputeHash(message);
             }
         }
 
@@ -196,13 +195,13 @@ namespace DorvaTix.StdOperations
             byte[] UpdateHmacData;
             byte[] keyData;
             byte[] rootKeyHmacSHA256;
-            byte[] updateHmacData;
+            byte[] updateHmacMessage;
 
             // 38 bytes: byte 0 from counterAddress, byte 1 zero, bytes 2-5 the key data, bytes
             // 6-37 the full 32-byte signature.
             UpdateHmacData = new byte[4 + 28 + 4 + 2];
 
-            UpdateHmacData[0] = (byte)counterAddress;  // Payload Size
+            UpdateHmacData[0] = counterAddress;  // Payload Size
             keyData = new byte[4] { 0x12, 0x34, 0x56, 0x78 };
 
             Logger.Info(_api.CreateStringFromBuffer(" hmacMessage1: ", keyData));
@@ -214,20 +213,20 @@ namespace DorvaTix.StdOperations
 
             Logger.Info(_api.CreateStringFromBuffer("HMAC-SHA256 Signature1: ", rootKeyHmacSHA256));
 
-            updateHmacData = new byte[8];
-            updateHmacData[0] = 0x9B;
-            updateHmacData[1] = commandType;
-            updateHmacData[2] = counterAddress;
-            updateHmacData[3] = 0x00;
-            updateHmacData[4] = 0x12;
-            updateHmacData[5] = 0x34;
-            updateHmacData[6] = 0x56;
-            updateHmacData[7] = 0x78;
+            updateHmacMessage = new byte[8];
+            updateHmacMessage[0] = 0x9B;
+            updateHmacMessage[1] = commandType;
+            updateHmacMessage[2] = counterAddress;
+            updateHmacMessage[3] = 0x00;
+            updateHmacMessage[4] = 0x12;
+            updateHmacMessage[5] = 0x34;
+            updateHmacMessage[6] = 0x56;
+            updateHmacMessage[7] = 0x78;
 
-            Logger.Info(_api.CreateStringFromBuffer(" hmacMessage2: ", updateHmacData));
+            Logger.Info(_api.CreateStringFromBuffer(" hmacMessage2: ", updateHmacMessage));
             Logger.Info(_api.CreateStringFromBuffer(" hmacKey2: ", rootKeyHmacSHA256));
 
-            byte[] updateHmacSHA256 = CreateToken(updateHmacData, rootKeyHmacSHA256);
+            byte[] updateHmacSHA256 = CreateToken(updateHmacMessage, rootKeyHmacSHA256);
 
             Logger.Info(_api.CreateStringFromBuffer("HMAC-SHA256 Signature2: ", updateHmacSHA256));
 
@@ -238,14 +237,14 @@ namespace DorvaTix.StdOperations
             Logger.Info(_api.CreateStringFromBuffer("Writing Data - Update HMAC Register: ", UpdateHmacData));
 
             // Send the Request
-            spiApiResponse data = _api.WriteCmdFifoData(WriteKey, (uint)commandType, UpdateHmacData);
+            _api.WriteCmdFifoData(WriteKey, commandType, UpdateHmacData);
 
             // Wait for the Response
             System.Threading.Thread.Sleep(100);
             byte[] status;
 
             // Get the Response
-            _api.ReadDataFifo(ReadStatus, (uint)commandType, 1, 0x31, out status);
+            _api.ReadDataFifo(ReadStatus, commandType, 1, 0x31, out status);
 
             // Display the Response
             Logger.Info(_api.CreateStringFromBuffer("Status Data: ", status));

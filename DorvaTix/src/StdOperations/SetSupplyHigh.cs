@@ -65,16 +65,16 @@ namespace DorvaTix.StdOperations
             switch (_parms.IoVoltage)
             {
                 case VoltageLevel.V1_8:
-                    VccVoltage = (float)1.9;
-                    VioVoltage = (float)1.9;
+                    VccVoltage = 1.9f;
+                    VioVoltage = 1.9f;
                     break;
                 case VoltageLevel.V2_5:
-                    VccVoltage = (float)2.7;
-                    VioVoltage = (float)2.7;
+                    VccVoltage = 2.7f;
+                    VioVoltage = 2.7f;
                     break;
                 case VoltageLevel.V3_3:
-                    VccVoltage = (float)3.6;
-                    VioVoltage = (float)3.6;
+                    VccVoltage = 3.6f;
+                    VioVoltage = 3.6f;
                     break;
             }
 

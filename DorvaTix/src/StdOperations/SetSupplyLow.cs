@@ -65,16 +65,16 @@ namespace DorvaTix.StdOperations
             switch (_parms.IoVoltage)
             {
                 case VoltageLevel.V1_8:
-                    VccVoltage = (float)1.7;
-                    VioVoltage = (float)1.7;
+                    VccVoltage = 1.7f;
+                    VioVoltage = 1.7f;
                     break;
                 case VoltageLevel.V2_5:
-                    VccVoltage = (float)2.3;
-                    VioVoltage = (float)2.3;
+                    VccVoltage = 2.3f;
+                    VioVoltage = 2.3f;
                     break;
                 case VoltageLevel.V3_3:
-                    VccVoltage = (float)3.0;
-                    VioVoltage = (float)3.0;
+                    VccVoltage = 3.0f;
+                    VioVoltage = 3.0f;
                     break;
             }
 

@@ -67,16 +67,16 @@ namespace DorvaTix.StdOperations
             switch (_parms.IoVoltage)
             {
                 case VoltageLevel.V1_8:
-                    VccVoltage = (float)1.8;
-                    VioVoltage = (float)1.8;
+                    VccVoltage = 1.8f;
+                    VioVoltage = 1.8f;
                     break;
                 case VoltageLevel.V2_5:
-                    VccVoltage = (float)2.5;
-                    VioVoltage = (float)2.5;
+                    VccVoltage = 2.5f;
+                    VioVoltage = 2.5f;
                     break;
                 case VoltageLevel.V3_3:
-                    VccVoltage = (float)3.3;
-                    VioVoltage = (float)3.3;
+                    VccVoltage = 3.3f;
+                    VioVoltage = 3.3f;
                     break;
             }
 
