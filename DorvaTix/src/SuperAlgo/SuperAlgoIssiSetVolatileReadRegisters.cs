@@ -57,13 +57,13 @@ public class SuperAlgoIssiSetVolatileReadRegisters : IRun
 
             // read register value to clear any residual data
             var volatileReadRegister = new byte[] { 0x63 };
-            var dummyData = new byte[] { _readClearValue };
-            _api.WriteSpecialMemory(volatileReadRegister, dummyData, 0x0a, 0);
+            var readClearData = new byte[] { _readClearValue };
+            _api.WriteSpecialMemory(volatileReadRegister, readClearData, 0x0a, 0);
 
             // read register value to clear any residual data
-            var volatileReadRegister0x83 = new byte[] { 0x83 };
-            var dummyData0x83 = new byte[] { _extReadClearValue };
-            _api.WriteSpecialMemory(volatileReadRegister0x83, dummyData0x83, 0x0a, 0);
+            var volatileExtReadRegister = new byte[] { 0x83 };
+            var extReadClearData = new byte[] { _extReadClearValue };
+            _api.WriteSpecialMemory(volatileExtReadRegister, extReadClearData, 0x0a, 0);
 
             // The read-back happens after both writes. Any mismatch throws, which stops the job
             // before later operations run.

@@ -141,20 +141,20 @@ public class SuperAlgoMcxIssi : SuperAlgo, IDriverOperationQueue
 
         // 0 means program and verify, and 1 means verify only. Any value other than 0 sets
         // Verify below.
-        int setValue = Convert.ToInt32(JobProcessEnum);
+        int jobOp = Convert.ToInt32(JobProcessEnum);
 
         if (type == ExecutionFlowType.StandardFlow)
         {
-            StdParameters.JobOperation = (setValue == 0) ? JobOperation.Program : JobOperation.Verify;
+            StdParameters.JobOperation = (jobOp == (int)BaseAlgo.JobName.program) ? JobOperation.Program : JobOperation.Verify;
 
             if (PreRegionOperations[0].Enabled)
             {
                 operationQueue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0])); // Id Check
             }
 
-            // Clear status is queued whenever setValue is 0, without checking its Enabled flag,
+            // Clear status is queued whenever jobOp is 0, without checking its Enabled flag,
             // unlike the ID check above.
-            if (setValue == 0) // Program And Verify
+            if (jobOp == (int)BaseAlgo.JobName.program) // Program And Verify
             {
                 operationQueue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[1])); // Clear Status Register
             }
@@ -164,33 +164,33 @@ public class SuperAlgoMcxIssi : SuperAlgo, IDriverOperationQueue
             // no erase step.
             int currChoice = Convert.ToInt32(JobBceProcessEnum);
 
-            if (currChoice == 4)
+            if (currChoice == (int)BceOperation.BceNormalSmartBC)
             {
                 operationQueue.Enqueue(new DriverOperation(DriverOperationType.SmartBlankCheck, null, new[] { 0 }));
             }
 
-            if (currChoice == 4 || currChoice == 3 || currChoice == 1)
+            if (currChoice == (int)BceOperation.BceNormalSmartBC || currChoice == (int)BceOperation.BceNormal || currChoice == (int)BceOperation.Erase)
             {
                 operationQueue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation));
             }
 
-            if (currChoice == 4 || currChoice == 3 || currChoice == 2)
+            if (currChoice == (int)BceOperation.BceNormalSmartBC || currChoice == (int)BceOperation.BceNormal || currChoice == (int)BceOperation.BlankCheck)
             {
                 operationQueue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, new[] { 0 }));
             }
 
             // Data operations are queued only when the region list contains region 0. A null list,
-            // or a setValue other than 0 or 1, queues none.
+            // or a jobOp other than 0 or 1, queues none.
             if (enabledRegions is not null)
             {
                 if (enabledRegions.Contains(0))
                 {
-                    if (setValue == 0) // Program And Verify
+                    if (jobOp == (int)BaseAlgo.JobName.program) // Program And Verify
                     {
                         operationQueue.Enqueue(new DriverOperation(DriverOperationType.Program, null, new[] { 0 }));
                         operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new[] { 0 }));
                     }
-                    else if (setValue == 1) // Verify Only
+                    else if (jobOp == (int)BaseAlgo.JobName.verify) // Verify Only
                     {
                         operationQueue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new[] { 0 }));
                     }
@@ -200,7 +200,7 @@ public class SuperAlgoMcxIssi : SuperAlgo, IDriverOperationQueue
         else if (type == ExecutionFlowType.ReadDevice)
         {
             // In this flow the ID check is always queued, whatever its Enabled flag says.
-            StdParameters.JobOperation = 0;
+            StdParameters.JobOperation = JobOperation.None;
             operationQueue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0])); // Id Check
 
             // A null or empty region list throws, so an override never runs with no region.

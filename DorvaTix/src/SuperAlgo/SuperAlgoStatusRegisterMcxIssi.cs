@@ -326,18 +326,18 @@ namespace DorvaTix.SuperAlgo
             // a device read.
             if (EnabledReadRegister && progVerify == false)
             {
-                byte expValues = (byte)(_parms.CurrentReadRegisterValue & _parms.Issi25RegisterMask[2]);
+                byte currentValue = (byte)(_parms.CurrentReadRegisterValue & _parms.Issi25RegisterMask[2]);
                 // The stored current value is reported as "Actual" and the configured value as
                 // "Expected".
-                if (IssiReadRegister != expValues)
-                    throw new ViperException(ErrorCodes.VerifyRegister, $"Read Register - Bit:[7-0] - Expected:0x{IssiReadRegister:X} - Actual:0x{expValues:X} ");
+                if (IssiReadRegister != currentValue)
+                    throw new ViperException(ErrorCodes.VerifyRegister, $"Read Register - Bit:[7-0] - Expected:0x{IssiReadRegister:X} - Actual:0x{currentValue:X} ");
             }
 
             if (EnabledExtReadRegister && progVerify == false)
             {
-                byte expValues = (byte)(_parms.CurrentExtReadRegisterValue & _parms.Issi25RegisterMask[3]);
-                if (IssiExtReadRegister != expValues)
-                    throw new ViperException(ErrorCodes.VerifyRegister, $"Ext Read Register - Bit:[7-0] - Expected:0x{IssiExtReadRegister:X} - Actual:0x{expValues:X} ");
+                byte currentValue = (byte)(_parms.CurrentExtReadRegisterValue & _parms.Issi25RegisterMask[3]);
+                if (IssiExtReadRegister != currentValue)
+                    throw new ViperException(ErrorCodes.VerifyRegister, $"Ext Read Register - Bit:[7-0] - Expected:0x{IssiExtReadRegister:X} - Actual:0x{currentValue:X} ");
             }
 
             if (EnabledAutoBootRegister)

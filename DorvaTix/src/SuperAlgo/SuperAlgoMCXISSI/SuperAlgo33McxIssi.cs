@@ -41,7 +41,7 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
             PowerUp.Run();
 
             // Three 0xFF bytes is what an ID read gives with nothing driving the data line.
-            var unusedPins = new byte[] {0xff, 0xff, 0xff};
+            var emptySocketId = new byte[] {0xff, 0xff, 0xff};
 
             var essResponse = FpgaApi.ReadSpecialData(0x9F, 3, 10, 0);
             if (essResponse.Status != spiApiResponseStatus.Success)
@@ -52,7 +52,7 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
             if (essResponse.ResponseData.Length != 3)
                 result = true;
 
-            if (essResponse.ResponseData.SequenceEqual(unusedPins))
+            if (essResponse.ResponseData.SequenceEqual(emptySocketId))
                 result = true;
 
             // Power is dropped before returning on every path, so the socket is never left powered
@@ -177,9 +177,9 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
             if ((StdParameters.UniqueId != null) && (StdParameters.UniqueId.Length > 0))
                 returnData = FpgaApi.CreateStringFromBuffer("", StdParameters.UniqueId);
 
-            var unqiueId = new UniqueId<string>(returnData);
+            var uniqueId = new UniqueId<string>(returnData);
             var timeStamp = new TimeStamp();
-            var result = new Result<int, UniqueId<string>, TimeStamp>(1, unqiueId, timeStamp);
+            var result = new Result<int, UniqueId<string>, TimeStamp>(1, uniqueId, timeStamp);
 
             var jsonResult = JsonConvert.SerializeObject(result);
 
@@ -194,7 +194,7 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
             if (type == ExecutionFlowType.StandardFlow)
             {
                 // Any job value other than 0 is treated as Verify for register handling.
-                StdParameters.JobOperation = ((job == 0) ? JobOperation.Program : JobOperation.Verify);
+                StdParameters.JobOperation = ((job == (int)BaseAlgo.JobName.program) ? JobOperation.Program : JobOperation.Verify);
 
                 // Standard pre-region operations - Verify ID, Set Volatile Read registers, Clear Status Register
                 driverOperationsList.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0], null));
@@ -229,11 +229,11 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
                     // Job values other than 0 and 1 add no memory operation.
                     switch (job)
                     {
-                        case 0: //program and verify
+                        case (int)BaseAlgo.JobName.program: //program and verify
                             driverOperationsList.Enqueue(new DriverOperation(DriverOperationType.Program, null, new int[] { 0 }));
                             driverOperationsList.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new int[] { 0 }));
                             break;
-                        case 1: //verify
+                        case (int)BaseAlgo.JobName.verify: //verify
                             driverOperationsList.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new int[] { 0 }));
                             break;
                     }
