@@ -184,23 +184,23 @@ namespace AlgoGianGt25
         /// Custom Queue to be used for controllers that require devices in a serial chain to operate, or 
         /// that requires variations in the queue for different instruments.  For example, SkipRegions.
         /// </summary>
-        /// <param name="type">The requested driver queue type - "Program" or "Test"</param>
+        /// <param name="type">The requested driver queue type - StandardFlow or ReadDevice</param>
         /// <param name="enabledRegions">Array of DriverSettings indices to include in the sequence, empty for skip</param>
         /// <returns>
         ///     A queue of DriverOperations
         /// </returns>
         public virtual Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type, int[] enabledRegions)
         {
-            // Builds the run sequence; a type other than Initialize or Test gets only the enabled
+            // Builds the run sequence; a type other than StandardFlow or ReadDevice gets only the enabled
             // post-region operations.
             Queue<DriverOperation> queue = new Queue<DriverOperation>();
 
             int jobOperation = Convert.ToInt32(JobProcessEnum);
             if (type == ExecutionFlowType.StandardFlow)
             {
-                // JobProcessEnum 0 maps to Program; any other value maps to ProgramVerify, which
+                // JobProcessEnum 0 maps to Program; any other value maps to Verify, which
                 // skips the register clear below.
-                Parameters.JobOperation = (jobOperation == 0) ? JobOperation.Program : JobOperation.Verify;
+                Parameters.JobOperation = (jobOperation == (int)BaseAlgo.JobName.program) ? JobOperation.Program : JobOperation.Verify;
 
                 // PowerUpDevice
                 queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0], null));
@@ -211,19 +211,19 @@ namespace AlgoGianGt25
                     queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[1], null));
                 }
 
-                // InitializeDataFlash
+                // SmartBlankCheck
                 int jobBceProcessEnum = Convert.ToInt32(JobBceProcessEnum);
-                // JobBceProcessEnum 4 runs init, erase and finish; 3 runs erase and finish; 1 runs
-                // erase only; 2 runs finish only; any other value runs none of the three.
-                if (jobBceProcessEnum == 4)
+                // JobBceProcessEnum 4 runs smart blank check, erase and blank check; 3 runs erase and
+                // blank check; 1 runs erase only; 2 runs blank check only; any other value runs none.
+                if (jobBceProcessEnum == (int)BceOperation.BceNormalSmartBC)
                     queue.Enqueue(new DriverOperation(DriverOperationType.SmartBlankCheck, null, enabledRegions));
 
                 // EraseDevice - Erase Flash
-                if (jobBceProcessEnum == 4 || jobBceProcessEnum == 3 || jobBceProcessEnum == 1)
+                if (jobBceProcessEnum == (int)BceOperation.BceNormalSmartBC || jobBceProcessEnum == (int)BceOperation.BceNormal || jobBceProcessEnum == (int)BceOperation.Erase)
                     queue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation, null));
 
-                // FinishDataFlash
-                if (jobBceProcessEnum == 4 || jobBceProcessEnum == 3 || jobBceProcessEnum == 2)
+                // BlankCheck
+                if (jobBceProcessEnum == (int)BceOperation.BceNormalSmartBC || jobBceProcessEnum == (int)BceOperation.BceNormal || jobBceProcessEnum == (int)BceOperation.BlankCheck)
                     queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
 
                 // ProgramDevice - Program selected regions in Flash
@@ -233,11 +233,11 @@ namespace AlgoGianGt25
                     // step even when regions are enabled.
                     switch (jobOperation)
                     {
-                        case 0: // Program Device
+                        case (int)BaseAlgo.JobName.program: // Program Device
                             queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
                             queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
-                        case 1: // Verify Device (Silicon: Target File), Fast Verify BulkVerify.
+                        case (int)BaseAlgo.JobName.verify: // Verify Device (Silicon: Target File), Fast Verify.
                             queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                     }
@@ -248,7 +248,7 @@ namespace AlgoGianGt25
             {
                 Parameters.JobOperation = JobOperation.None;
 
-                // A Test flow needs at least one region, so null or empty input throws instead of
+                // A ReadDevice flow needs at least one region, so null or empty input throws instead of
                 // returning an empty queue.
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
@@ -263,9 +263,9 @@ namespace AlgoGianGt25
             // Post Processing
             foreach (IRun op in PostRegionOperations)
             {
-                // In Initialize, disabled post-ops are dropped, which is how regions get skipped;
-                // Test ignores that flag.
-                if (op.Enabled || type == ExecutionFlowType.ReadDevice) // post-ops always run in Test, ignoring skip functionality
+                // In StandardFlow, disabled post-ops are dropped, which is how regions get skipped;
+                // ReadDevice ignores that flag.
+                if (op.Enabled || type == ExecutionFlowType.ReadDevice) // post-ops always run in ReadDevice, ignoring skip functionality
                 {
                     queue.Enqueue(new DriverOperation(DriverOperationType.Run, op, null));
                 }

@@ -167,15 +167,14 @@ namespace AlgoGianGt25
             {
                 Queue<DriverOperation> operations = new Queue<DriverOperation>();
 
-                int debugSettingEnumValues = Convert.ToInt32(JobProcessEnum);
+                int jobOperation = Convert.ToInt32(JobProcessEnum);
 
                 // Jobs of any other flow type queue only the post-region operations that are
                 // enabled.
                 if (type == ExecutionFlowType.StandardFlow) {
 
-                    // A JobProcessEnum of 0 selects erase and program. Any other value selects
-                    // blank check, erase and program.
-                    Parameters.JobOperation = (debugSettingEnumValues == 0 ? JobOperation.Program : JobOperation.Verify);
+                    // A JobProcessEnum of 0 selects Program. Any other value selects Verify.
+                    Parameters.JobOperation = (jobOperation == (int)BaseAlgo.JobName.program ? JobOperation.Program : JobOperation.Verify);
 
                     // PreRegionOperations are picked by index, so the order they are added in Init
                     // must stay as ID check, unique ID, read status, clear status. Reordering
@@ -183,26 +182,26 @@ namespace AlgoGianGt25
                     operations.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0], null));
                     operations.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[1], null));
                     operations.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[2], null));
-                    // The status register is cleared only in the erase-and-program flow. The
-                    // blank-check flow leaves it as read.
+                    // The status register is cleared only in a program job. A verify job leaves
+                    // it as read.
                     if (Parameters.JobOperation == JobOperation.Program)
                     {
                         operations.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[3], null));
                     }
 
-                    int debugStressSettingEnumValues = Convert.ToInt32(JobBceProcessEnum);
-                    // Values 4, 3 and 2 copy the source image into the flash image before
-                    // programming, and 4 clears the image first. Values 4, 3 and 1 erase the chip.
+                    int jobBceProcessEnum = Convert.ToInt32(JobBceProcessEnum);
+                    // Values 4, 3 and 2 blank check the enabled regions, and 4 runs a smart blank
+                    // check first. Values 4, 3 and 1 erase the chip.
                     // A value outside these adds none of these steps.
-                    if (debugStressSettingEnumValues == 4)
+                    if (jobBceProcessEnum == (int)BceOperation.BceNormalSmartBC)
                     {
                         operations.Enqueue(new DriverOperation(DriverOperationType.SmartBlankCheck, null, enabledRegions));
                     }
-                    if (debugStressSettingEnumValues == 4 || debugStressSettingEnumValues == 3 || debugStressSettingEnumValues == 1)
+                    if (jobBceProcessEnum == (int)BceOperation.BceNormalSmartBC || jobBceProcessEnum == (int)BceOperation.BceNormal || jobBceProcessEnum == (int)BceOperation.Erase)
                     {
                         operations.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation, null));
                     }
-                    if (debugStressSettingEnumValues == 4 || debugStressSettingEnumValues == 3 || debugStressSettingEnumValues == 2)
+                    if (jobBceProcessEnum == (int)BceOperation.BceNormalSmartBC || jobBceProcessEnum == (int)BceOperation.BceNormal || jobBceProcessEnum == (int)BceOperation.BlankCheck)
                     {
                         operations.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                     }
@@ -212,13 +211,13 @@ namespace AlgoGianGt25
                     if (enabledRegions != null && enabledRegions.Length != 0) {
                         // Case 1 only verifies, so the data must already be in place. No case
                         // matches other values, so nothing is programmed or verified for them.
-                        switch (debugSettingEnumValues) {
-                            case 0: //Erase and Program
+                        switch (jobOperation) {
+                            case (int)BaseAlgo.JobName.program: //Program
                                 //Program and CRC
                                 operations.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
                                 operations.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                                 break;
-                            case 1: // Blank Check Erase and Program
+                            case (int)BaseAlgo.JobName.verify: // Verify
                                 operations.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                                 break;
                         }
@@ -226,7 +225,7 @@ namespace AlgoGianGt25
                 }
                 else if (type == ExecutionFlowType.ReadDevice) {
                     Parameters.JobOperation = JobOperation.Read;
-                    // The CRC flow reads only the chip ID and unique ID. The status register is
+                    // The read flow reads only the chip ID and unique ID. The status register is
                     // not read, so the status fields logged for this job keep the values left by
                     // the last reset.
                     operations.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0], null));
@@ -234,15 +233,15 @@ namespace AlgoGianGt25
                     if (enabledRegions != null && enabledRegions.Length != 0) {
                         operations.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions)); //Flash CRC
                     } else {
-                        // A CRC job with no enabled region cannot produce a checksum, so it is
+                        // A read job with no enabled region has nothing to read, so it is
                         // rejected before anything is queued.
                         throw new ViperException(ErrorCodes.ProgrammingError, "ConstructOperationQueue has been called without a region enabled.");
                     }
                 }
 
                 foreach (IRun op in PostRegionOperations) {
-                    // Post-region operations always run in the CRC flow, even when disabled. In
-                    // the processing flow they run only when enabled.
+                    // Post-region operations always run in the read flow, even when disabled. In
+                    // the standard flow they run only when enabled.
                     if (op.Enabled || (type == ExecutionFlowType.ReadDevice)) {
                         operations.Enqueue(new DriverOperation(DriverOperationType.Run, op, null));
                     }

@@ -239,8 +239,8 @@ namespace AlgoGianGt25.AlgoGt25Q
 		}
 
 		/// <summary>
-		/// Builds the ordered list of driver steps for a job. Flows other than Bce and C2 get only
-		/// the post-region operations.
+		/// Builds the ordered list of driver steps for a job. Flows other than StandardFlow and
+		/// ReadDevice get only the post-region operations.
 		/// </summary>
 		public override Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type, int[] enabledRegions)
 		{
@@ -251,14 +251,14 @@ namespace AlgoGianGt25.AlgoGt25Q
 			{
 				// A job process value of 0 means program then verify, and every other value is
 				// treated as verify only. The region switch below, however, only handles 0 and 1.
-				if (jobOperation == 0)
+				if (jobOperation == (int)BaseAlgo.JobName.program)
 				{
-					// Bce: Program->Verify
+					// Program->Verify
 					Parameters.JobOperation = JobOperation.Program;
 				}
 				else
 				{
-					// Bce: Verify Only
+					// Verify Only
 					Parameters.JobOperation = JobOperation.Verify;
 				}
 
@@ -288,18 +288,18 @@ namespace AlgoGianGt25.AlgoGt25Q
 					queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[4], null));
 				}
 
-				// The job BCE value selects the steps that follow: 4 queues region start, erase
-				// and region end; 3 queues erase and region end; 2 queues only region end; 1
+				// The job BCE value selects the steps that follow: 4 queues smart blank check, erase
+				// and blank check; 3 queues erase and blank check; 2 queues only blank check; 1
 				// queues only erase. Any other value queues none of them.
-				var Bce = Convert.ToInt32(JobBceProcessEnum);
-				// handle region begin/end
-				if (Bce == 4) queue.Enqueue(new DriverOperation(DriverOperationType.SmartBlankCheck, null, enabledRegions));
+				var jobBceProcessEnum = Convert.ToInt32(JobBceProcessEnum);
+				// handle smart blank check
+				if (jobBceProcessEnum == (int)BceOperation.BceNormalSmartBC) queue.Enqueue(new DriverOperation(DriverOperationType.SmartBlankCheck, null, enabledRegions));
 
 				// 	handle erase
-				if (Bce == 4 || Bce == 3 || Bce == 1) queue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation, null));
+				if (jobBceProcessEnum == (int)BceOperation.BceNormalSmartBC || jobBceProcessEnum == (int)BceOperation.BceNormal || jobBceProcessEnum == (int)BceOperation.Erase) queue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation, null));
 
-				// handle region begin/end
-				if (Bce == 4 || Bce == 3 || Bce == 2) queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
+				// handle blank check
+				if (jobBceProcessEnum == (int)BceOperation.BceNormalSmartBC || jobBceProcessEnum == (int)BceOperation.BceNormal || jobBceProcessEnum == (int)BceOperation.BlankCheck) queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
 
 				//	handle the region execution and read/write backs
 
@@ -310,15 +310,15 @@ namespace AlgoGianGt25.AlgoGt25Q
 					// so all we need to do is execute the regions
 					switch (jobOperation)
 					{
-						// Bce: Program->Verify
-						case 0:     // also known as JobOperation.ProgramVerify
+						// Program->Verify
+						case (int)BaseAlgo.JobName.program:
 							{
 								queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
 								queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
 								break;
 							}
-						// Bce: Verify Only
-						case 1:     // also known as JobOperation.Verify
+						// Verify Only
+						case (int)BaseAlgo.JobName.verify:
 							{
 								queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
 								break;
@@ -328,7 +328,7 @@ namespace AlgoGianGt25.AlgoGt25Q
 			}
 			else if (type == ExecutionFlowType.ReadDevice)
 			{
-				// A C2 flow is always a read job. It runs only the ID check and the protection
+				// A ReadDevice flow is always a read job. It runs only the ID check and the protection
 				// check, and it needs at least one enabled region or it throws.
 				Parameters.JobOperation = JobOperation.Read;
 				queue.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0], null));
@@ -346,7 +346,7 @@ namespace AlgoGianGt25.AlgoGt25Q
 
 			foreach (var operation in PostRegionOperations)
 			{
-				// Post-region operations always run in a C2 flow, even when disabled, so the
+				// Post-region operations always run in a ReadDevice flow, even when disabled, so the
 				// status register is still reported after a read. In other flows they run only
 				// when enabled.
 				if (operation.Enabled || type == ExecutionFlowType.ReadDevice)

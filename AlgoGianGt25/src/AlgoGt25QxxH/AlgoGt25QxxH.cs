@@ -204,7 +204,7 @@ namespace AlgoGianGt25.AlgoGt25QxxH
             if (type == ExecutionFlowType.StandardFlow)
             {
                 // Set operation type for UI
-                Parameters.JobOperation = procType == 0 ? JobOperation.Program : JobOperation.Verify;
+                Parameters.JobOperation = procType == (int)BaseAlgo.JobName.program ? JobOperation.Program : JobOperation.Verify;
 
                 // The security registers a program job writes (regions 1-3): register 1 locks with
                 // status register 2 bit 5, register 2 with bit 4, register 3 with bit 3.
@@ -231,16 +231,16 @@ namespace AlgoGianGt25.AlgoGt25QxxH
                 var procEraseVerify = Convert.ToInt32(JobBceProcessEnum);
                 // With erase/verify setting 4, a blank check runs first, then erase, then verify
                 // blank. Setting 3 erases and verifies, 1 only erases, and 2 only verifies.
-                if (procEraseVerify == 4) queue.Enqueue(new DriverOperation(DriverOperationType.SmartBlankCheck, null, enabledRegions));
+                if (procEraseVerify == (int)BceOperation.BceNormalSmartBC) queue.Enqueue(new DriverOperation(DriverOperationType.SmartBlankCheck, null, enabledRegions));
 
                 // Erase only - Perform Erase process
-                if (procEraseVerify == 4 || procEraseVerify == 3 || procEraseVerify == 1)
+                if (procEraseVerify == (int)BceOperation.BceNormalSmartBC || procEraseVerify == (int)BceOperation.BceNormal || procEraseVerify == (int)BceOperation.Erase)
                 {
                     queue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation, null));
                 }
 
                 // Verify only - Perform blank check
-                if (procEraseVerify == 4 || procEraseVerify == 3 || procEraseVerify == 2)
+                if (procEraseVerify == (int)BceOperation.BceNormalSmartBC || procEraseVerify == (int)BceOperation.BceNormal || procEraseVerify == (int)BceOperation.BlankCheck)
                 {
                     queue.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null, enabledRegions));
                 }
@@ -252,11 +252,11 @@ namespace AlgoGianGt25.AlgoGt25QxxH
                     // adds no region work, though the erase and pre/post steps still run.
                     switch (procType)
                     {
-                        case 0:
+                        case (int)BaseAlgo.JobName.program:
                             queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
                             queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
-                        case 1:
+                        case (int)BaseAlgo.JobName.verify:
                             queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                     }
