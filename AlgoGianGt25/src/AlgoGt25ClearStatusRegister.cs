@@ -44,11 +44,11 @@ namespace AlgoGianGt25
         public void Run()
         {
             // Write Status Register 1
-            SQspiCommandParameters cmdParmsWriteSr1 = new SQspiCommandParameters(
+            SQspiCommandParameters cmdParmsWriteSr = new SQspiCommandParameters(
                 "Write Status Register 1", 0x01, 1, 1, 1, 0, 0, 0, 0x05, 0x06, 0xFFFFFFFE, 0x00, 0xFFFFFFFF);  // SPI Mode: (Cmd, Addr, Data) = (1, 1, 1)
             // The write value is not masked, so a clear value with bits outside the mask can never
             // match the masked readback.
-            spiApiResponse response = _api.WriteCmdFifoData(cmdParmsWriteSr1, 0, new byte[] { _clearValue1 }, true, true);
+            spiApiResponse response = _api.WriteCmdFifoData(cmdParmsWriteSr, 0, new byte[] { _clearValue1 }, true, true);
 
             if (response.Fail)
             {
@@ -57,9 +57,9 @@ namespace AlgoGianGt25
             }
 
             // Read Status Register 1
-            SQspiCommandParameters cmdParmsReadSr1 = new SQspiCommandParameters(
+            SQspiCommandParameters cmdParmsReadSr = new SQspiCommandParameters(
                 "Read Status Register 1", 0x05, 1, 1, 1, 0, 0, 0);  // SPI Mode: (Cmd, Addr, Data) = (1, 1, 1)
-            response = _api.ReadDataFifo(cmdParmsReadSr1, 0, 1, 1, out byte[] bufferResponse);
+            response = _api.ReadDataFifo(cmdParmsReadSr, 0, 1, 1, out byte[] bufferResponse);
 
             if (response.Fail)
             {
@@ -76,9 +76,9 @@ namespace AlgoGianGt25
             if (_clearCount > 1)
             {
                 // Write Status Register 2
-                cmdParmsWriteSr1 = new SQspiCommandParameters(
+                cmdParmsWriteSr = new SQspiCommandParameters(
                     "Write Status Register 2", 0x31, 1, 1, 1, 0, 0, 0, 0x05, 0x06, 0xFFFFFFFE, 0x00, 0xFFFFFFFF);  // SPI Mode: (Cmd, Addr, Data) = (1, 1, 1)
-                response = _api.WriteCmdFifoData(cmdParmsWriteSr1, 0, new byte[] { _clearValue2 }, true, true);
+                response = _api.WriteCmdFifoData(cmdParmsWriteSr, 0, new byte[] { _clearValue2 }, true, true);
 
                 if (response.Fail)
                 {
@@ -87,9 +87,9 @@ namespace AlgoGianGt25
                 }
 
                 // Read Status Register 2
-                cmdParmsReadSr1 = new SQspiCommandParameters(
+                cmdParmsReadSr = new SQspiCommandParameters(
                     "Read Status Register 2", 0x35, 1, 1, 1, 0, 0, 0);  // SPI Mode: (Cmd, Addr, Data) = (1, 1, 1)
-                response = _api.ReadDataFifo(cmdParmsReadSr1, 0, 1, 1, out bufferResponse);
+                response = _api.ReadDataFifo(cmdParmsReadSr, 0, 1, 1, out bufferResponse);
 
                 if (response.Fail)
                 {
@@ -105,9 +105,9 @@ namespace AlgoGianGt25
             if (_clearCount > 2)
             {
                 // Write Status Register 3
-                cmdParmsWriteSr1 = new SQspiCommandParameters(
+                cmdParmsWriteSr = new SQspiCommandParameters(
                     "Write Status Register 3", 0x11, 1, 1, 1, 0, 0, 0, 0x05, 0x06, 0xFFFFFFFE, 0x00, 0xFFFFFFFF);  // SPI Mode: (Cmd, Addr, Data) = (1, 1, 1)
-                response = _api.WriteCmdFifoData(cmdParmsWriteSr1, 0, new byte[] { _clearValue3 }, true, true);
+                response = _api.WriteCmdFifoData(cmdParmsWriteSr, 0, new byte[] { _clearValue3 }, true, true);
 
                 if (response.Fail)
                 {
@@ -116,9 +116,9 @@ namespace AlgoGianGt25
                 }
 
                 // Read Status Register 3
-                cmdParmsReadSr1 = new SQspiCommandParameters(
+                cmdParmsReadSr = new SQspiCommandParameters(
                     "Read Status Register 3", 0x15, 1, 1, 1, 0, 0, 0);  // SPI Mode: (Cmd, Addr, Data) = (1, 1, 1)
-                response = _api.ReadDataFifo(cmdParmsReadSr1, 0, 1, 1, out bufferResponse);
+                response = _api.ReadDataFifo(cmdParmsReadSr, 0, 1, 1, out bufferResponse);
 
                 if (response.Fail)
                 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
 using DataIO.Logger;
-using ViperErrorCodes = AlgoFoundation.ErrorCodes;
 using DataIO.Viper.DriverInterface.Driver;
 using ErrorCodes = AlgoFoundation.ErrorCodes;
 using AlgoApi;
@@ -46,9 +45,9 @@ namespace AlgoGianGt25
         public void Run()
         {
             // Write Status Register 1
-            SQspiCommandParameters cmdParmsWriteSr1 = new SQspiCommandParameters(
+            SQspiCommandParameters cmdParmsWriteSr = new SQspiCommandParameters(
                 "Write Status Register 1", 0x01, 1, 1, 1, 0, 0, 0, 0x05, 0x06, 0xFFFFFFFE, 0x00, 0xFFFFFFFF);  // SPI Mode: (Cmd, Addr, Data) = (1, 1, 1)
-            spiApiResponse response = _apiV04.WriteCmdFifoData(cmdParmsWriteSr1, 0, new byte[] { _clearValue1 }, true, true);
+            spiApiResponse response = _apiV04.WriteCmdFifoData(cmdParmsWriteSr, 0, new byte[] { _clearValue1 }, true, true);
 
             if (response.Fail)
                 throw new ViperExceptions.ViperException(ErrorCodes.ClearStatusRegisterError,
@@ -67,9 +66,9 @@ namespace AlgoGianGt25
             }
 
             // Write Status Register 2
-            cmdParmsWriteSr1 = new SQspiCommandParameters(
+            cmdParmsWriteSr = new SQspiCommandParameters(
                 "Write Status Register 2", 0x31, 1, 1, 1, 0, 0, 0, 0x05, 0x06, 0xFFFFFFFE, 0x00, 0xFFFFFFFF);  // SPI Mode: (Cmd, Addr, Data) = (1, 1, 1)
-            response = _apiV04.WriteCmdFifoData(cmdParmsWriteSr1, 0, new byte[] { _clearValue2 }, true, true);
+            response = _apiV04.WriteCmdFifoData(cmdParmsWriteSr, 0, new byte[] { _clearValue2 }, true, true);
 
             if (response.Fail)
                 throw new ViperExceptions.ViperException(ErrorCodes.ClearStatusRegisterError,
@@ -90,9 +89,9 @@ namespace AlgoGianGt25
             }
 
             // Write Status Register 3
-            cmdParmsWriteSr1 = new SQspiCommandParameters(
+            cmdParmsWriteSr = new SQspiCommandParameters(
                 "Write Status Register 3", 0x11, 1, 1, 1, 0, 0, 0, 0x05, 0x06, 0xFFFFFFFE, 0x00, 0xFFFFFFFF);  // SPI Mode: (Cmd, Addr, Data) = (1, 1, 1)
-            response = _apiV04.WriteCmdFifoData(cmdParmsWriteSr1, 0, new byte[] { _clearValue3 }, true, true);
+            response = _apiV04.WriteCmdFifoData(cmdParmsWriteSr, 0, new byte[] { _clearValue3 }, true, true);
 
             if (response.Fail)
                 throw new ViperExceptions.ViperException(ErrorCodes.ClearStatusRegisterError,

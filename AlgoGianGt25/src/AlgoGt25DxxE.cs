@@ -123,27 +123,27 @@ namespace AlgoGianGt25
 
             public override string CollectDeviceInfo()
             {
-                string Gt25DebugString01 = string.Format("{0:X2}", DutId);
-                string Gt25DebugString02 = string.Format("{0:X2}", Parameters.ChipId[0]);
-                string Gt25DebugString03 = string.Format("{0:X2} {1:X2}", Parameters.ChipId[1], Parameters.ChipId[2]);
-                string Gt25DebugString04 = FpgaApi.CreateStringFromBuffer("", Parameters.UniqueId);
+                string sDutId = string.Format("{0:X2}", DutId);
+                string sChipId0 = string.Format("{0:X2}", Parameters.ChipId[0]);
+                string sChipId1 = string.Format("{0:X2} {1:X2}", Parameters.ChipId[1], Parameters.ChipId[2]);
+                string sUniqueId = FpgaApi.CreateStringFromBuffer("", Parameters.UniqueId);
                 // Only the first byte of each status snapshot is logged, which matches
                 // StatusRegisterCount = 1.
-                string Gt25DebugString05 = FpgaApi.CreateStringFromBuffer("", new byte[1] { Parameters.StatusRegisterBeforeProgramming[0] });
-                string Gt25DebugString06 = FpgaApi.CreateStringFromBuffer("", new byte[1] { Parameters.StatusRegisterAfterProgramming[0] });
-                string Gt25DebugString07 = string.Format("{0:X8}", Parameters.ProgrammedBytes);
+                string sStatusBefore = FpgaApi.CreateStringFromBuffer("", new byte[1] { Parameters.StatusRegisterBeforeProgramming[0] });
+                string sStatusAfter = FpgaApi.CreateStringFromBuffer("", new byte[1] { Parameters.StatusRegisterAfterProgramming[0] });
+                string sProgrammedBytes = string.Format("{0:X8}", Parameters.ProgrammedBytes);
 
                 var dataset = new
                 {
                     data = new
                     {
-                        dutId = Gt25DebugString01.TrimEnd(' '),
-                        oneByteId = Gt25DebugString02.TrimEnd(' '),
-                        twoByteId = Gt25DebugString03.TrimEnd(' '),
-                        uniqueId = Gt25DebugString04.Substring(0, 24).TrimEnd(' '),
-                        startStatus1 = Gt25DebugString05.TrimEnd(' '),
-                        finishStatus1 = Gt25DebugString06.TrimEnd(' '),
-                        programmedBytes = Gt25DebugString07.TrimEnd(' '),
+                        dutId = sDutId.TrimEnd(' '),
+                        oneByteId = sChipId0.TrimEnd(' '),
+                        twoByteId = sChipId1.TrimEnd(' '),
+                        uniqueId = sUniqueId.Substring(0, 24).TrimEnd(' '),
+                        startStatus1 = sStatusBefore.TrimEnd(' '),
+                        finishStatus1 = sStatusAfter.TrimEnd(' '),
+                        programmedBytes = sProgrammedBytes.TrimEnd(' '),
                         Failures = Parameters.Failures.TrimEnd(' '),
                     },
                     algo = new { },

@@ -48,8 +48,8 @@ namespace AlgoGianGt25
                 for (UInt32 addr = 0; addr < _parms.NumUserPages / 16; addr += 16) // 16 x 4K
                 {
                     // The erase address is addr * 0x1000; with addr 0 it is 0.
-                    UInt32 startingPage = addr * 0x1000;
-                    _api.EraseDevice(cmdParms, 16, 0x1000, startingPage, 0x1000); // 4K
+                    UInt32 byteAddress = addr * 0x1000;
+                    _api.EraseDevice(cmdParms, 16, 0x1000, byteAddress, 0x1000); // 4K
 
                     // Each call must finish before the next starts, and a failure aborts the rest
                     // with the start address in the message.
@@ -57,7 +57,7 @@ namespace AlgoGianGt25
                     if (response.Fail)            
                     {
                         throw new ViperExceptions.ViperException(ErrorCodes.EraseDeviceError,
-                            $"{response.ResponseString} at address 0x{startingPage:X} - status 0x{response.ResponseValue:X8}");
+                            $"{response.ResponseString} at address 0x{byteAddress:X} - status 0x{response.ResponseValue:X8}");
                     }
                 }
             }
@@ -70,14 +70,14 @@ namespace AlgoGianGt25
                 // call erases 8 x 64K = 512 KiB from address 0.
                 for (UInt32 addr = 0; addr < _parms.NumUserPages / 0x100; addr += 8) // 8 x 64K
                 {
-                    UInt32 startingPage = addr * 0x10000;
-                    _api.EraseDevice(cmdParms, 8, 0x10000, startingPage, 0x10000);
+                    UInt32 byteAddress = addr * 0x10000;
+                    _api.EraseDevice(cmdParms, 8, 0x10000, byteAddress, 0x10000);
                     spiApiResponse response = _api.EndVerifyData(20000); // 20s timeout
 
                     if (response.Fail)
                     {
                         throw new ViperExceptions.ViperException(ErrorCodes.EraseDeviceError,
-                            $"{response.ResponseString} at address 0x{startingPage:X} - status 0x{response.ResponseValue:X8}");
+                            $"{response.ResponseString} at address 0x{byteAddress:X} - status 0x{response.ResponseValue:X8}");
                     }
                 }
             }

@@ -90,15 +90,15 @@ namespace AlgoGianGt25.AlgoGt25Q
 			// Create the commands for reading before writing these registers
 			var readSecurityRegisterParams = new SQspiCommandParameters("Dual Output Fast Read", (byte)SpiCommandList.DualOutputFastRead,
 																		(byte)BusWidths.SingleBit, (byte)BusWidths.SingleBit, (byte)BusWidths.DualBit,
-																		(byte)AddressWidths.ThreeByte, (byte)0, (byte)0x8); //READ
+																		(byte)AddressWidths.ThreeByte, 0, 0x8); //READ
 
 			// The security register reads and writes in the flash region use the same write
 			// parameters as the OTP registers below. The flash region reads with dual output fast
 			// read.
 			var programSecurityRegisterParams = new SQspiCommandParameters("Page Programming", (byte)SpiCommandList.PageProgramming, (byte)BusWidths.SingleBit,
 																			(byte)BusWidths.SingleBit, (byte)BusWidths.SingleBit, (byte)AddressWidths.ThreeByte,
-																			(byte)0, (byte)0, (byte)5, (byte)6,
-																			(byte)0xFC, (byte)0, (byte)0xFF); //WRITE
+																			0, 0, 5, 6,
+																			0xFC, 0, 0xFF); //WRITE
 
 			// create an algorithm setting object
 			Parameters = new AlgoGt25AlgorithmSettings(this)
@@ -140,13 +140,13 @@ namespace AlgoGianGt25.AlgoGt25Q
 			// Create the commands for reading and writing OTP/Security Register 1
 			var readOtpParams = new SQspiCommandParameters("Read/Verify Security Register", (byte)SpiCommandList.ReadSecurityRegister,
 														   (byte)BusWidths.SingleBit, (byte)BusWidths.SingleBit, (byte)BusWidths.SingleBit,
-														   (byte)AddressWidths.ThreeByte, (byte)0, (byte)0x8); //READ
+														   (byte)AddressWidths.ThreeByte, 0, 0x8); //READ
 
 			// Each security register below shares these read and write commands. The registers
 			// differ only by the last argument, 0x10, 0x20 or 0x30.
 			var writeOtpParams = new SQspiCommandParameters("Write Security Register", (byte)SpiCommandList.WriteSecurityRegister, (byte)BusWidths.SingleBit,
 															(byte)BusWidths.SingleBit, (byte)BusWidths.SingleBit, (byte)AddressWidths.ThreeByte,
-															(byte)0, (byte)0, (byte)5, (byte)6, (byte)0xFC, (byte)0, (byte)0xFF); //WRITE
+															0, 0, 5, 6, 0xFC, 0, 0xFF); //WRITE
 
 			// All three security registers share one property dictionary, so a change made through
 			// one of them is seen by all three.
