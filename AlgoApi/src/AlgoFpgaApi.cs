@@ -322,8 +322,7 @@ namespace AlgoApi
       _control_reg.WriteBitMask(BitSet, _smWrtEnableCmdBit, _BitCntOfOne);
       _control_reg.WriteBitMask(BitReset, _smTransactionTypeCtrlBits, _BitCntOfTwo);
       _cmd_reg.Write(command.Instruction);
-      spiApiResponse ret = EndVerifyData(20000);
-      return ret;
+      return EndVerifyData(20000);
     }
 
     /// <summary>
@@ -374,8 +373,7 @@ namespace AlgoApi
       _control_reg.WriteBitMask(BitSet, _smWrtEnableCmdBit, _BitCntOfOne);
       _control_reg.WriteBitMask(BitReset, _smTransactionTypeCtrlBits, _BitCntOfTwo);
       _cmd_reg.Write(command.Instruction);
-      spiApiResponse ret = EndVerifyData(20000);
-      return ret;
+      return EndVerifyData(20000);
     }
 
     /// <summary>

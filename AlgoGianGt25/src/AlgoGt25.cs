@@ -281,17 +281,13 @@ namespace AlgoGianGt25
         ///     The collection of errors from the validation.
         /// </param>
         /// <returns>
-        ///     <b>true</b>: Driver executed successfully. <br />
-        ///     <b>false</b>: Driver did not execute successfully.
+        ///     <b>true</b>: an operation reported an error. <br />
+        ///     <b>false</b>: no operation reported an error.
         /// </returns>
         public override bool Validate(ref Collection<DriverValidationError> errors)
         {
             //Validate the IOperations to assure none are null
-            bool hasError = ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
-
-            // Passes through what ValidateOperations returns; note the variable is named hasError
-            // while the summary describes success.
-            return hasError;
+            return ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
         }
     }
 }

@@ -252,9 +252,7 @@ namespace AlgoGianGt25
 
             public override bool Validate(ref Collection<DriverValidationError> errors)
             {
-                bool allOperationsCanRun = ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
-
-                return allOperationsCanRun;
+                return ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
             }
         }
     }

@@ -369,11 +369,9 @@ namespace AlgoGianGt25.AlgoGt25Q
 		public override Boolean Validate(ref Collection<DriverValidationError> errors)
 		{
 			// Validation covers both sets of pre-region and post-region operations.
-			Boolean tRetVal;
-			tRetVal = ValidateOperations(ref errors,
+			return ValidateOperations(ref errors,
 										PreRegionOperations, PreRegionOperationsSet2,
 										PostRegionOperations, PostRegionOperationsSet2);
-			return tRetVal;
 		}
 	}
 }

@@ -299,9 +299,7 @@ namespace AlgoGianGt25.AlgoGt25QxxH
 
         public override bool Validate(ref Collection<DriverValidationError> errors)
         {
-            bool isValid = true;
-            isValid &= ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
-            return isValid;
+            return ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
         }
     }
 

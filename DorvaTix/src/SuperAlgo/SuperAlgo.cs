@@ -249,8 +249,7 @@ namespace DorvaTix.SuperAlgo
             var cpu = new { };
             var comm = new { CommStandard = 1, Flash = flash, CPU = cpu };
 
-            string json = JsonConvert.SerializeObject(comm);
-            return json;
+            return JsonConvert.SerializeObject(comm);
         }
 
         /// <summary>
@@ -366,10 +365,8 @@ namespace DorvaTix.SuperAlgo
 
         public override bool Validate(ref Collection<DriverValidationError> errors)
         {
-            bool retStatus = ValidateOperations(ref errors, PreRegionOperations,
+            return ValidateOperations(ref errors, PreRegionOperations,
                 PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
-
-            return retStatus;
         }
     }
     [Serializable]

@@ -130,9 +130,7 @@ public class SuperAlgoMcxIssi : SuperAlgo, IDriverOperationQueue
         var win = new { };
         var info = new { Version = 1, Issi = issi, Win = win };
 
-        string issiAndWin = JsonConvert.SerializeObject(info);
-
-        return issiAndWin;
+        return JsonConvert.SerializeObject(info);
     }
 
     public virtual Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type, int[]? enabledRegions)
@@ -226,10 +224,9 @@ public class SuperAlgoMcxIssi : SuperAlgo, IDriverOperationQueue
 
     public override bool Validate(ref Collection<DriverValidationError>? errors)
     {
-        bool result = ValidateOperations(ref errors,
+        return ValidateOperations(ref errors,
                 PreRegionOperations, PreRegionOperationsSet2,
                 PostRegionOperations, PostRegionOperationsSet2);
-        return result;
     }
 }
 }

@@ -316,16 +316,12 @@ namespace DorvaTix.SuperAlgo
         /// </summary>
         public bool Validate(System.Collections.ObjectModel.Collection<DriverValidationError> errors)
         {
-            var result = false;
-
-            return result;
+            return false;
         }
 
         public virtual bool Test(System.Collections.ObjectModel.Collection<DriverValidationError> errors)
         {
-            var result = false;
-
-            return result;
+            return false;
         }
 
         public byte[] GetData(byte[] dat)

@@ -25,9 +25,7 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
     {
         public override bool DoContinuityTest()
         {
-            var result = false;
-
-            return result;
+            return false;
         }
 
         /// <summary>
@@ -181,9 +179,7 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
             var timeStamp = new TimeStamp();
             var result = new Result<int, UniqueId<string>, TimeStamp>(1, uniqueId, timeStamp);
 
-            var jsonResult = JsonConvert.SerializeObject(result);
-
-            return jsonResult;
+            return JsonConvert.SerializeObject(result);
         }
 
         public virtual Queue<DriverOperation>ConstructOperationQueue(ExecutionFlowType type, int[] enabledRegions)
@@ -267,8 +263,7 @@ namespace DorvaTix.SuperAlgo.SuperAlgoMCXISSI
 
         public override bool Validate(ref Collection<DriverValidationError> errors)
     {
-        var result = ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
-        return result;
+        return ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
     }
 }
 }
