@@ -68,9 +68,9 @@ namespace AlgoApi
             {
                 pinsToCheck = new System.Collections.Generic.List<IPinResource>();
 
-                foreach (var p1 in PinResourceFilter)
+                foreach (var filterEntry in PinResourceFilter)
                 {
-                    var values = p1.Split('&');
+                    var values = filterEntry.Split('&');
 
                     if (values.Length > 1)
                     {
@@ -81,7 +81,7 @@ namespace AlgoApi
                             Console.WriteLine("   Skip pin: '{0}' for continuity test ", values[0]);
                         }
                         else
-                            throw new ViperException(ErrorCodes.DriverMethodResourceNameInvalid, string.Format("Pin '{0}' not found", p1));
+                            throw new ViperException(ErrorCodes.DriverMethodResourceNameInvalid, string.Format("Pin '{0}' not found", filterEntry));
                     }
                     else
                     {
