@@ -37,11 +37,7 @@ namespace AlgoGianGt25
         public void Run()
         {
             byte OtpDataFlags = _parms.Ref.OtpDataFlags;
-            SQspiCommandParameters cmdParmsRead = new SQspiCommandParameters(
-                "Read Status Register 2", 0x35, 1, 1, 1, 0, 0, 0);  // SPI Mode: (Cmd, Addr, Data) = (1, 1, 1)
-            spiApiResponse response = _apiV04.ReadDataFifo(cmdParmsRead, 0, 1, 1, out byte[] bufferResponse);
-            if (response.Fail)
-                throw new ViperExceptions.ViperException(ErrorCodes.ReadError, "Unable to Read Status Register 2");
+            byte statusRegister2 = Gt25StatusRegisters.Read(_apiV04, 1);
 
             // Starts at 0x08 and shifts three times, testing bits 3, 4 and 5 (masks 0x08, 0x10 and
             // 0x20), which the message calls LB1-3.
@@ -52,9 +48,9 @@ namespace AlgoGianGt25
                 // bits on registers that are not flagged are ignored.
                 if ((OtpDataFlags & CheckBit) != 0)
                 {
-                    if ((bufferResponse[0] & CheckBit) != 0)
+                    if ((statusRegister2 & CheckBit) != 0)
                     {
-                        throw new ViperExceptions.ViperException(ErrorCodes.OtpAlreadyProtectedError, $"One or more programming enabled Security Register is already protected - Programming enabled Security Register: 0x{OtpDataFlags:X2} - LB 3-1 (Bit13-11):0x{bufferResponse[0]:X2} ");
+                        throw new ViperExceptions.ViperException(ErrorCodes.OtpAlreadyProtectedError, $"One or more programming enabled Security Register is already protected - Programming enabled Security Register: 0x{OtpDataFlags:X2} - LB 3-1 (Bit13-11):0x{statusRegister2:X2} ");
                     }
                 }
                 CheckBit <<= 1;

@@ -336,20 +336,16 @@ namespace AlgoGianGt25.AlgoGt25QxxH
                 // erases them.
                 var erase = new SQspiCommandParameters(
                     "Erase Security Register",0x44,1,1,1,3,0x00,0x00, 5, 6, 0xFFFFFFFE, 0x00, 0xFFFFFFFF);
-                var readCmd = new SQspiCommandParameters(
-                    "Read Status Register 2",0x35,1,1,1,0,0x00, 0x00);
                 // Status register 2 is read once before the loop, so all three lock bits come from
                 // the same snapshot.
-                var result =_api.ReadDataFifo(readCmd, 0,1,1, out var regVal);
-                if (result.Fail)
-                    throw new ViperException(ErrorCodes.ReadError, "Unable to Read Status Register 2");
+                byte statusRegister2 = Gt25StatusRegisters.Read(_api, 1);
                 // Bit 5 of status register 2 is checked for the first security register, then bits
                 // 4 and 3 after each shift. A set bit means that register is locked, so the erase
                 // for it is skipped instead of being issued and failing.
                 byte mask = 0x20;
                 for (uint count = 0; count < 3; count++)
                 {
-                    if ((regVal[0] & mask) == 0)
+                    if ((statusRegister2 & mask) == 0)
                     {
                         // Security registers sit 0x1000 apart going down from the first one. With
                         // _memPageOffset 0xFFF0 and OtpPageSize 256 this gives 0xFFF000, 0xFFE000
